@@ -1,0 +1,550 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Windows.Forms;
+using System.Runtime.InteropServices;
+using Microsoft.Runtime.CompilerServices;
+using System.Threading;
+using System.Windows.Threading;
+using BrineVex.FileExplorer;
+
+namespace BrineVex
+{
+    #region - Form -
+
+    public partial class FormClient_FileExplorer : FormClient
+    {
+
+        /// <summary>
+        /// Contains file folders in indexing order for both the large and small imagelists.
+        /// </summary>
+        #region - Icon Image List manager in C# for ListView - CodeProject - Custom Image List for C# listview -
+
+        public static class CIconImageListManager
+        {
+            private static Dictionary<string, Int32> _dict_iconindeces;
+            private static ImageList _il_small;
+            private static ImageList _il_large;
+            public static ImageList ImageListSmall
+            {
+                get { return _il_small; }
+            }
+            public static ImageList ImageListLarge
+            {
+                get { return _il_large; }
+            }
+            private static Int32 _image_idx;
+
+            static CIconImageListManager()
+            {
+                _dict_iconindeces = new Dictionary<string, int>();
+                _il_small = new ImageList();
+                _il_large = new ImageList();
+                // Both lists use 32-bit depth so the alpha channel of shell icons is kept.
+                _il_small.ColorDepth = _il_large.ColorDepth = ColorDepth.Depth32Bit;
+                _il_small.ImageSize = new Size(16, 16);
+                _il_large.ImageSize = new Size(32, 32);
+            }
+
+            /// <summary>
+            /// Icons are cached per extension only, so the attributes passed on the first call for
+            /// an extension decide its image. The extension is lowercased and trimmed, so ".TXT "
+            /// and ".txt" share one entry.
+            /// </summary>
+            public static Int32 GetFileIndex(String file_extension, CIconReader.EAttributes file_attrs)
+            {
+                // The directory bit is dropped so file entries never pick up a folder icon.
+                // GetFileIcon clears it as well.
+                file_attrs = file_attrs & ~CIconReader.EAttributes.DIRECTORY;
+
+                file_extension = file_extension.ToLower().Trim();
+                // An empty extension gets a fixed sentinel key so it still maps to a single cache
+                // entry.
+                if (file_extension.Length == 0) file_extension = "_1092840920930820938409829834_";
+
+                Int32 ret;
+                if (_dict_iconindeces.ContainsKey(file_extension)) ret = _dict_iconindeces[file_extension];
+                else
+                {
+                    // The dictionary value matches the position in both the small and the large
+                    // list. This holds only because every miss appends exactly one image to each
+                    // list, along with one increment.
+                    ret = _image_idx++;
+                    _dict_iconindeces.Add(file_extension, ret);
+                    _il_small.Images.Add(CIconReader.GetFileIcon(file_extension, true, file_attrs));
+                    _il_large.Images.Add(CIconReader.GetFileIcon(file_extension, false, file_attrs));
+                }
+
+                return ret;
+            }
+
+            public static Int32 GetFolderIndex(Boolean is_opened, CIconReader.EAttributes file_attrs)
+            {
+                file_attrs = file_attrs | CIconReader.EAttributes.DIRECTORY;
+
+                // Opened and closed states and each attribute set get separate entries. For
+                // example, a closed hidden folder's key ends in "closedHIDDEN, DIRECTORY", because
+                // the flags ToString lists values in ascending order.
+                String key = String.Format("_1092840920930820938409829834_folder_{0}{1}", is_opened ? "opened" : "closed", file_attrs.ToString());
+
+                Int32 ret;
+                if (_dict_iconindeces.ContainsKey(key)) ret = _dict_iconindeces[key];
+                else
+                {
+                    ret = _image_idx++;
+                    _dict_iconindeces.Add(key, ret);
+                    _il_small.Images.Add(CIconReader.GetFolderIcon(true, is_opened, file_attrs));
+                    _il_large.Images.Add(CIconReader.GetFolderIcon(false, is_opened, file_attrs));
+                }
+
+                return ret;
+            }
+
+            public static Int32 GetVolumeIndex()
+            {
+                String key = "_1092840920930820938409829834_volume_";
+
+                Int32 ret;
+                if (_dict_iconindeces.ContainsKey(key)) ret = _dict_iconindeces[key];
+                else
+                {
+                    ret = _image_idx++;
+                    _dict_iconindeces.Add(key, ret);
+                    _il_small.Images.Add(CIconReader.GetFileIcon(String.Empty, true, CIconReader.EAttributes.NORMAL));
+                    _il_large.Images.Add(CIconReader.GetFileIcon(String.Empty, false, CIconReader.EAttributes.NORMAL));
+                }
+
+                return ret;
+            }
+
+            public static void ClearCache()
+            {
+                _dict_iconindeces.Clear();
+                _il_small.Images.Clear();
+                _il_large.Images.Clear();
+                // The counter restarts at 0 together with the emptied lists. ListView items that
+                // still hold old indices must be given new ones afterwards.
+                _image_idx = 0;
+            }
+        }
+
+        /// <summary>
+        /// Thin wrapper over SHGetFileInfo. Every icon it returns is a managed copy owned by the
+        /// caller.
+        /// </summary>
+        public static class CIconReader
+        {
+            [Flags]
+            public enum EAttributes : uint
+            {
+                NORMAL = 0x00000000,
+                READONLY = 0x00000001,
+                HIDDEN = 0x00000002,
+                SYSTEM = 0x00000004,
+                DIRECTORY = 0x00000010,
+                ARCHIVE = 0x00000020,
+                COMPRESSED = 0x00000800
+            }
+
+            [Flags]
+            public enum ESHGFI : uint
+            {
+                ADDOVERLAYS = 0x000000020,      // apply the appropriate overlays
+                ATTR_SPECIFIED = 0x000020000,   // Get the index of the item with the attributes speccifed in dwAttrs
+                ATTRIBUTES = 0x000000800,       // get its attributes
+                DISPLAYNAME = 0x000000200,      // get display name
+                EXETYPE = 0x000002000,          // return the type of the executable
+                ICON = 0x000000100,             // get icon
+                ICONLOCATION = 0x000001000,     // get icon location
+                LARGEICON = 0x000000000,        // get large icon
+                LINKOVERLAY = 0x000008000,      // put a link overlay on icon
+                OPENICON = 0x000000002,         // get open icon
+                OVERLAYINDEX = 0x000000040,     // Get the index of the overlay
+                PIDL = 0x000000008,             // pszPath is a pidl
+                SELECTED = 0x000010000,         // get icon in selected state
+                SHELLICONSIZE = 0x000000004,    // get shell size icon
+                SMALLICON = 0x000000001,        // get small icon,
+                SYSICONINDEX = 0x000004000,     // return icon index in system image list
+                TYPENAME = 0x000000400,         // get TypeName
+                USEFILEATTRIBUTES = 0x000000010 // use passed dwFileAttribute
+            }
+
+            private const Int32 MAX_PATH = 256;
+            private const Int32 NAMESIZE = 80;
+
+            /// <summary>
+            /// Field order and the fixed string sizes set the marshaled layout handed to
+            /// SHGetFileInfo. cbFileInfo is taken from Marshal.SizeOf of this struct.
+            /// </summary>
+            private struct SHFILEINFO
+            {
+                public IntPtr hIcon;
+                public Int32 iIcon;
+                public UInt32 dwAttributes;
+
+                [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_PATH)]
+                public String szDisplayName;
+
+                [MarshalAs(UnmanagedType.ByValTStr, SizeConst = NAMESIZE)]
+                public String szTypeName;
+            }
+
+            [DllImport("Shell32.dll")]
+            private static extern IntPtr SHGetFileInfo(String pszPath, EAttributes dwFileAttributes,
+                ref SHFILEINFO psfi, UInt32 cbFileInfo, ESHGFI uFlags);
+
+            [DllImport("User32.dll")]
+            private static extern Int32 DestroyIcon(IntPtr hIcon);
+
+            public static EAttributes ConverAttribute(GALMERIX_FileExplorer.EAttributes attrs)
+            {
+                // AM_WRO maps to SYSTEM in both directions. COMPRESSED has no counterpart and is
+                // lost on a round trip.
+                EAttributes ret = EAttributes.NORMAL;
+                if ((attrs & GALMERIX_FileExplorer.EAttributes.AM_ARC) == GALMERIX_FileExplorer.EAttributes.AM_ARC) ret |= EAttributes.ARCHIVE;
+                if ((attrs & GALMERIX_FileExplorer.EAttributes.AM_DIR) == GALMERIX_FileExplorer.EAttributes.AM_DIR) ret |= EAttributes.DIRECTORY;
+                if ((attrs & GALMERIX_FileExplorer.EAttributes.AM_HID) == GALMERIX_FileExplorer.EAttributes.AM_HID) ret |= EAttributes.HIDDEN;
+                if ((attrs & GALMERIX_FileExplorer.EAttributes.AM_RDO) == GALMERIX_FileExplorer.EAttributes.AM_RDO) ret |= EAttributes.READONLY;
+                if ((attrs & GALMERIX_FileExplorer.EAttributes.AM_WRO) == GALMERIX_FileExplorer.EAttributes.AM_WRO) ret |= EAttributes.SYSTEM;
+
+                return ret;
+            }
+
+            public static GALMERIX_FileExplorer.EAttributes ConverAttribute(EAttributes attrs)
+            {
+                GALMERIX_FileExplorer.EAttributes ret = GALMERIX_FileExplorer.EAttributes.None;
+                if ((attrs & EAttributes.ARCHIVE) == EAttributes.ARCHIVE) ret |= GALMERIX_FileExplorer.EAttributes.AM_ARC;
+                if ((attrs & EAttributes.DIRECTORY) == EAttributes.DIRECTORY) ret |= GALMERIX_FileExplorer.EAttributes.AM_DIR;
+                if ((attrs & EAttributes.HIDDEN) == EAttributes.HIDDEN) ret |= GALMERIX_FileExplorer.EAttributes.AM_HID;
+                if ((attrs & EAttributes.READONLY) == EAttributes.READONLY) ret |= GALMERIX_FileExplorer.EAttributes.AM_RDO;
+                if ((attrs & EAttributes.SYSTEM) == EAttributes.SYSTEM) ret |= GALMERIX_FileExplorer.EAttributes.AM_WRO;
+
+                return ret;
+            }
+
+            public static Icon GetFileIcon(String file_extension, Boolean is_small, EAttributes file_attrs)
+            {
+                SHFILEINFO shinfo = new SHFILEINFO();
+                ESHGFI flags = ESHGFI.ICON | ESHGFI.USEFILEATTRIBUTES;
+                flags |= is_small ? ESHGFI.SMALLICON : ESHGFI.LARGEICON;
+                file_attrs = file_attrs & ~EAttributes.DIRECTORY;
+
+                SHGetFileInfo(file_extension, file_attrs, ref shinfo,
+                    (UInt32)Marshal.SizeOf(shinfo), flags);
+
+                // Icon.FromHandle does not take ownership of the handle, so a clone is kept and
+                // the shell's handle is destroyed right away. Without this, each call would leave
+                // an icon handle behind.
+                Icon ret = (Icon)Icon.FromHandle(shinfo.hIcon).Clone();
+                DestroyIcon(shinfo.hIcon);
+
+                return ret;
+            }
+
+            public static Icon GetFolderIcon(Boolean is_small, Boolean is_opened, EAttributes file_attrs)
+            {
+                SHFILEINFO shinfo = new SHFILEINFO();
+                ESHGFI flags = ESHGFI.ICON | ESHGFI.USEFILEATTRIBUTES;
+                flags |= is_small ? ESHGFI.SMALLICON : ESHGFI.LARGEICON;
+                if (is_opened) flags |= ESHGFI.OPENICON;
+                file_attrs = file_attrs | EAttributes.DIRECTORY;
+
+                // With USEFILEATTRIBUTES the shell does not look the path up on disk. A fresh GUID
+                // name therefore serves only as a placeholder, and the icon follows from the
+                // DIRECTORY attribute and the flags.
+                SHGetFileInfo(Guid.NewGuid().ToString(), file_attrs, ref shinfo,
+                    (UInt32)Marshal.SizeOf(shinfo), flags);
+
+                Icon ret = (Icon)Icon.FromHandle(shinfo.hIcon).Clone();
+                DestroyIcon(shinfo.hIcon);
+
+                return ret;
+            }
+        }
+
+        #endregion
+
+        /// <summary>
+        /// Orders ListViewItems whose Tag is a CFileDirectory; any other Tag fails the cast.
+        /// </summary>
+        private class CLVIComparer : IComparer
+        {
+            public enum ESorting : Int32
+            {
+                Filename,
+                Type,
+                Timestamp,
+                Size
+            }
+
+            internal ESorting _sorting;
+
+            public CLVIComparer(ESorting sorting)
+            {
+                _sorting = sorting;
+            }
+
+            public Int32 Compare(Object x, Object y)
+            {
+                ListViewItem item_x = (ListViewItem)x;
+                ListViewItem item_y = (ListViewItem)y;
+                GALMERIX_FileExplorer.CFileDirectory p_x = (GALMERIX_FileExplorer.CFileDirectory)item_x.Tag;
+                GALMERIX_FileExplorer.CFileDirectory p_y = (GALMERIX_FileExplorer.CFileDirectory)item_y.Tag;
+
+                // Directories always sort ahead of files in every mode. Only two entries of the
+                // same kind reach the chosen comparison.
+                if (!(p_x.IsDirectory) && p_y.IsDirectory) return 1;
+                else if (p_x.IsDirectory && !(p_y.IsDirectory)) return -1;
+                else
+                {
+                    switch (_sorting)
+                    {
+                        case ESorting.Type:
+                            // Extensions include the dot and compare with the current culture,
+                            // e.g. ".doc" before ".txt". A name without an extension yields an
+                            // empty string and sorts first.
+                            return Path.GetExtension(p_x.Name).CompareTo(Path.GetExtension(p_y.Name));
+                        case ESorting.Timestamp:
+                            // The operands are swapped so the newest entries come first. Name,
+                            // type and size sort ascending.
+                            return p_y.FileInfo.TimeStamp.CompareTo(p_x.FileInfo.TimeStamp);
+                        case ESorting.Size:
+                            return p_x.FileInfo.Size.CompareTo(p_y.FileInfo.Size);
+                        default:
+                            return p_x.Name.CompareTo(p_y.Name);
+                    }
+                }
+            }
+        }
+
+        private GALMERIX_FileExplorer.CFileDirectory CreateNewFolder(GALMERIX_FileExplorer.CItem parent_item)
+        {
+            GALMERIX_FileExplorer.CConfirmation confirmation = FormClient_FileExplorer_Confirmations.GenerateConfirmation(this, false);
+            Boolean file_already_exists = false;
+            GALMERIX_FileExplorer.CFileDirectory ret_fd = null;
+            String dir_name = "NEWDIR";
+
+            // The candidates are NEWDIR, then NEWDIR1 through NEWDIR99. The child listing is keyed
+            // by lowercase name and is fetched again for every candidate.
+            Int32 numbering = 1;
+            while (parent_item.GetDictChildFileDirectories(confirmation, CancellationToken.None).ContainsKey(dir_name.ToLower()) && numbering < 100) dir_name = String.Format("NEWDIR{0}", numbering++);
+            if (numbering <= 100) ret_fd = parent_item.CreateDirectoryTerminal(confirmation, CancellationToken.None, null, dir_name, GALMERIX_FileExplorer.STimeDate.Now, GALMERIX_FileExplorer.EAttributes.AM_ARC, ref file_already_exists);
+
+            return ret_fd;
+        }
+
+        private static List<FormClient_FileExplorer> _list_forms = new List<FormClient_FileExplorer>();
+
+        /// <summary>
+        /// Carries selected entries for drag-and-drop and the clipboard. FileDrop paths are
+        /// produced lazily by downloading the entries when the target first asks after the drop.
+        /// </summary>
+        private class CDataObject : DataObject
+        {
+            public class ShellClipboardFormats
+            {
+                public const String CFSTR_SHELLIDLIST = "Shell IDList Array";
+                public const String CFSTR_SHELLIDLISTOFFSET = "Shell Object Offsets";
+                public const String CFSTR_NETRESOURCES = "Net Resource";
+                public const String CFSTR_FILEDESCRIPTORA = "FileGroupDescriptor";
+                public const String CFSTR_FILEDESCRIPTORW = "FileGroupDescriptorW";
+                public const String CFSTR_FILECONTENTS = "FileContents";
+                public const String CFSTR_FILENAMEA = "FileName";
+                public const String CFSTR_FILENAMEW = "FileNameW";
+                public const String CFSTR_PRINTERGROUP = "PrinterFreindlyName";
+                public const String CFSTR_FILENAMEMAPA = "FileNameMap";
+                public const String CFSTR_FILENAMEMAPW = "FileNameMapW";
+                public const String CFSTR_SHELLURL = "UniformResourceLocator";
+                public const String CFSTR_INETURLA = "UniformResourceLocator";
+                public const String CFSTR_INETURLW = "UniformResourceLocatorW";
+                public const String CFSTR_PREFERREDDROPEFFECT = "Preferred DropEffect";
+                public const String CFSTR_PERFORMEDDROPEFFECT = "Performed DropEffect";
+                public const String CFSTR_PASTESUCCEEDED = "Paste Succeeded";
+                public const String CFSTR_INDRAGLOOP = "InShellDragLoop";
+                public const String CFSTR_DRAGCONTEXT = "DragContext";
+                public const String CFSTR_MOUNTEDVOLUME = "MountedVolume";
+                public const String CFSTR_PERSISTEDDATAOBJECT = "PersistedDataObject";
+                public const String CFSTR_TARGETCLSID = "TargetCLSID";
+                public const String CFSTR_LOGICALPERFORMEDDROPEFFECT = "Logical Performed DropEffect";
+                public const String CFSTR_AUTOPLAY_SHELLIDLISTS = "Autoplay Enumerated IDList Array";
+                public const String CFSTR_UNIQCMD_FILEDROP = "GALMERIXCmd FileDrop";
+            }
+
+            private String[] _uniqcmd_files_list = new String[] { };
+            private Boolean _is_droped;
+            private Boolean _need_to_download;
+            /// <summary>
+            /// Each data object gets its own subfolder of the temporary drag-and-drop folder, named
+            /// by 32 hex digits, so separate drags never share files.
+            /// </summary>
+            private String _folder_to = Path.Combine(GALMERIX_FileExplorer.TempDragAndDropFolder, Guid.NewGuid().ToString("N"));
+            /// <summary>
+            /// A single empty placeholder is served as FileDrop until the download fills in real
+            /// paths.
+            /// </summary>
+            private String[] _files_list = new String[] { String.Empty };
+            private Boolean _do_move;
+            public Boolean DoMove
+            {
+                get { return _do_move; }
+                set
+                {
+                    _do_move = value;
+                    // The same flag is passed to Task_Download when the drop is served.
+                    SetDataInt(this, "Preferred DropEffect", _do_move ? (Int32)DragDropEffects.Move : (Int32)DragDropEffects.Copy);
+                }
+            }
+            private String _caption;
+            private GALMERIX_FileExplorer.CFileDirectory[] _selected_items;
+
+            /// <summary>
+            /// The full paths travel under the program's own format, and the preferred effect is
+            /// stored as a 4-byte stream. This constructor alone sets up no download.
+            /// </summary>
+            public CDataObject(GALMERIX_FileExplorer.CFileDirectory[] selected_items, DragDropEffects preferred_drop_effect)
+            {
+                _selected_items = selected_items;
+                _uniqcmd_files_list = _selected_items.Select(file_directory => file_directory.FullPath).ToArray();
+
+                SetData("GALMERIXCmd FileDrop", _uniqcmd_files_list);
+                SetDataInt(this, "Preferred DropEffect", (Int32)preferred_drop_effect);
+            }
+
+            /// <summary>
+            /// Used for drags out of the window: it adds FileDrop and marks the items for download
+            /// once they are dropped.
+            /// </summary>
+            public CDataObject(String caption, GALMERIX_FileExplorer.CFileDirectory[] selected_items)
+                : this(selected_items, DragDropEffects.Copy)
+            {
+                _caption = caption;
+                _need_to_download = true;
+                SetData(DataFormats.FileDrop, _files_list);
+            }
+
+            public override Object GetData(String format)
+            {
+                Object ret = base.GetData(format);
+                if (format == DataFormats.FileDrop)
+                {
+                    // Before Drop() the target only gets the placeholder list. The download runs
+                    // once, on the first FileDrop request after the drop, and only if there are
+                    // items.
+                    if (_is_droped && _need_to_download && _selected_items.Length > 0)
+                    {
+                        // Cleared before the download starts, so a FileDrop request that arrives
+                        // again during the nested loop returns the current list instead of
+                        // starting a second download.
+                        _need_to_download = false;
+
+                        try
+                        {
+                            DispatcherFrame frame = new DispatcherFrame();
+
+                            Action action = async () =>
+                            {
+                                try
+                                {
+                                    Directory.CreateDirectory(_folder_to);
+
+                                    await FormClient_FileExplorer_Progress.Task_Download(_caption, _folder_to,
+                                        delegate(GALMERIX_FileExplorer.CConfirmation confirmation, CancellationToken cancellation_token, IProgress<Tuple<String, Single, String, Single, String>> progress)
+                                        {
+                                            return _selected_items;
+                                        }, _do_move);
+                                    // These paths point at the downloaded copies, one per item,
+                                    // named after the item inside _folder_to.
+                                    _files_list = _selected_items.Select(file_directory => Path.Combine(_folder_to, file_directory.Name)).ToArray();
+
+                                    await FormClient_FileExplorer.QueueRefreshAllForms(false);
+                                }
+                                catch (Exception ex)
+                                {
+                                    MessageBox.Show(ex.Message);
+                                }
+                                // Reached after success and after a caught failure alike, so the
+                                // nested frame always ends. On failure _files_list still holds the
+                                // single empty placeholder.
+                                frame.Continue = false;
+                            };
+
+                            Dispatcher.CurrentDispatcher.BeginInvoke(action, DispatcherPriority.Render);
+                            // PushFrame runs a nested message loop, so GetData does not return to
+                            // the drop target until the queued action clears frame.Continue. The
+                            // UI keeps pumping messages while the download runs.
+                            Dispatcher.PushFrame(frame);
+                        }
+                        catch (Exception e)
+                        {
+                            MessageBox.Show(e.Message);
+                        }
+                    }
+                    ret = _files_list;
+                }
+
+                return ret;
+            }
+
+            public void Drop()
+            {
+                _is_droped = true;
+                // Once dropped, the preferred effect becomes Move, so the target is asked to move
+                // the temporary copies.
+                SetDataInt(this, "Preferred DropEffect", (Int32)DragDropEffects.Move);
+            }
+
+            public static Boolean CanPasteInHere(String target_fullpath, String[] uniqcmd_filedrop)
+            {
+                // A null list (no GALMERIXCmd FileDrop data) allows the paste. Otherwise the paste
+                // is refused when the target path starts with a source path, or equals the folder
+                // that already holds that source.
+                return uniqcmd_filedrop == null || !uniqcmd_filedrop.Any(s =>
+                    {
+                        String dir_name = Path.GetDirectoryName(s).TrimEnd('\\');
+                        return target_fullpath.StartsWith(s, StringComparison.OrdinalIgnoreCase) || (!String.IsNullOrWhiteSpace(dir_name) && target_fullpath.Equals(dir_name, StringComparison.OrdinalIgnoreCase));
+                    });
+            }
+
+            public static String[] GetGalmerixCmdFilesList(IDataObject data_object)
+            {
+                Object o = data_object.GetData("GALMERIXCmd FileDrop");
+                // Null when the format is absent. A value of any type other than String[] also
+                // gives null.
+                if (o == null) return null;
+                return o as String[];
+            }
+
+            public static Int32? GetDataInt(IDataObject data_object, String format)
+            {
+                MemoryStream ms = data_object.GetData(format) as MemoryStream;
+                // Anything other than a MemoryStream of exactly 4 bytes, including a missing
+                // format, yields null.
+                if (ms != null && ms.Length == sizeof(Int32))
+                {
+                    Byte[] buf = new Byte[sizeof(Int32)];
+                    // Rewound first because the stream may already have been read.
+                    ms.Position = 0L;
+                    ms.Read(buf, 0, sizeof(Int32));
+
+                    return BitConverter.ToInt32(buf, 0);
+                }
+                return null;
+            }
+
+            public static void SetDataInt(IDataObject data_object, String format, Int32 value)
+            {
+                // The shell reads "Preferred DropEffect" as a 4-byte DWORD inside a stream. The
+                // value is therefore stored as the raw bytes of an Int32, in machine byte order.
+                MemoryStream ms = new MemoryStream(BitConverter.GetBytes(value));
+                data_object.SetData(format, ms);
+            }
+        }
+    }
+
+    #endregion
+}
