@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using Microsoft.Runtime.CompilerServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Threading;
 using BrineVex.FileExplorer;
 
@@ -19,6 +20,200 @@ namespace BrineVex
 
     public partial class FormClient_FileExplorer : FormClient
     {
+        /// <summary>
+        /// Set while RefreshAll, RefreshNode or RefreshAll_ListView runs; see Interlocked there.
+        /// </summary>
+        private Int32 _flag_refresh_all;
+        private Int32 _flag_refresh_node;
+        private Int32 _flag_refresh_listview;
+        /// <summary>
+        /// The volume whose folders the tree shows.
+        /// </summary>
+        private GALMERIX_FileExplorer.CVolume _item;
+
+        public FormClient_FileExplorer()
+        {
+            EnableLocationSettings = true;
+            EnableSizeSettings = true;
+            InitializeComponent();
+            Program.GARDATORMod(this);
+
+            // The tree takes image 0 for an open and 1 for a closed folder, so these two are
+            // asked for before any other icon.
+            CIconImageListManager.GetFolderIndex(true, CIconReader.EAttributes.NORMAL);
+            CIconImageListManager.GetFolderIndex(false, CIconReader.EAttributes.NORMAL);
+            _tv_directories.ImageList = CIconImageListManager.ImageListSmall;
+            _lv_items.SmallImageList = CIconImageListManager.ImageListSmall;
+            _lv_items.LargeImageList = CIconImageListManager.ImageListLarge;
+            _lv_items.View = GALMERIX_Settings.FileExplorerListViewView;
+            _tscb_volumes.ComboBox.DisplayMember = "Name";
+
+            ApplyLocalization();
+        }
+
+        public override void ApplyLocalization()
+        {
+            base.ApplyLocalization();
+
+            Text = GALMERIX_Localization.GetCurrentLocalization("File explorer");
+            _tsl_volume.Text = GALMERIX_Localization.GetCurrentLocalization("Volume:");
+            _ch_name.Text = GALMERIX_Localization.GetCurrentLocalization("Name");
+            _ch_type.Text = GALMERIX_Localization.GetCurrentLocalization("Type");
+            _ch_date.Text = GALMERIX_Localization.GetCurrentLocalization("Date");
+            _ch_size.Text = GALMERIX_Localization.GetCurrentLocalization("Size");
+            _ch_attributes.Text = GALMERIX_Localization.GetCurrentLocalization("Attributes");
+        }
+
+        /// <summary>
+        /// Refreshes every open explorer window on its own UI thread. With is_discard_cache the
+        /// listings are asked from the device again. A window whose refresh fails shows it in its
+        /// status bar, so the task always completes.
+        /// </summary>
+        public static Task QueueRefreshAllForms(bool is_discard_cache)
+        {
+            FormClient_FileExplorer[] forms;
+            lock (_list_forms)
+                forms = _list_forms.ToArray();
+            return TaskEx.WhenAll(forms.Select(form =>
+            {
+                TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
+                form.BeginInvoke((Action)(async () =>
+                {
+                    await form._RunAndShowError(() => form._RefreshAll(is_discard_cache));
+                    tcs.SetResult(true);
+                }));
+                return tcs.Task;
+            }));
+        }
+
+        private async Task _RefreshAll(bool is_discard_cache)
+        {
+            if (_item == null)
+            {
+                await _LoadVolumes();
+                return;
+            }
+            if (is_discard_cache)
+            {
+                _item.DiscardDictChildFileDirectories();
+                Action<TreeNodeCollection> discard = null;
+                discard = tn_collection =>
+                {
+                    foreach (TreeNode tn_item in tn_collection)
+                    {
+                        (tn_item.Tag as GALMERIX_FileExplorer.CItem)?.DiscardDictChildFileDirectories();
+                        discard(tn_item.Nodes);
+                    }
+                };
+                discard(_tv_directories.Nodes);
+            }
+            await RefreshAll();
+        }
+
+        /// <summary>
+        /// Lists the device's volumes in the volume box. Without a connection the confirmation
+        /// offers to connect.
+        /// </summary>
+        private async Task _LoadVolumes()
+        {
+            GALMERIX_FileExplorer.CConfirmation confirmation = FormClient_FileExplorer_Confirmations.GenerateConfirmation(this);
+            _tssl_info.Text = GALMERIX_Localization.GetCurrentLocalization("Retrieving list of volumes...");
+            GALMERIX_FileExplorer.DiscardDictChildVolumes();
+            Dictionary<Byte, GALMERIX_FileExplorer.CVolume> dict_volumes = await TaskEx.Run(() => GALMERIX_FileExplorer.GetDictChildVolumes(confirmation));
+            _tscb_volumes.Items.Clear();
+            _tscb_volumes.Items.AddRange(dict_volumes.Values.OrderBy(volume => volume.VolumeInfo.Volume).ToArray());
+            if (_tscb_volumes.Items.Count > 0)
+                _tscb_volumes.SelectedIndex = 0;
+            _tssl_info.Text = GALMERIX_Localization.GetCurrentLocalization("Ready.");
+        }
+
+        private async Task _RunAndShowError(Func<Task> func)
+        {
+            try
+            {
+                await func();
+            }
+            catch (Exception ex)
+            {
+                _tssl_info.Text = ex.Message;
+            }
+        }
+
+        private async void FormClient_FileExplorer_Load(object sender, EventArgs e)
+        {
+            lock (_list_forms)
+                _list_forms.Add(this);
+            await _RunAndShowError(_LoadVolumes);
+        }
+
+        private void FormClient_FileExplorer_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            lock (_list_forms)
+                _list_forms.Remove(this);
+        }
+
+        private async void FormClient_FileExplorer_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.KeyCode == Keys.F5)
+            {
+                e.Handled = true;
+                await _RunAndShowError(() => _RefreshAll(true));
+            }
+        }
+
+        /// <summary>
+        /// Choosing a volume shows its folders in the tree and its root in the list.
+        /// </summary>
+        private async void _tscb_volumes_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            _item = _tscb_volumes.SelectedItem as GALMERIX_FileExplorer.CVolume;
+            _tv_directories.Nodes.Clear();
+            _lv_items.Items.Clear();
+            if (_item != null)
+            {
+                await _RunAndShowError(RefreshAll);
+                _tv_directories.SelectedNode = null;
+                await _RunAndShowError(RefreshAll_ListView);
+            }
+        }
+
+        private async void _tv_directories_BeforeExpand(object sender, TreeViewCancelEventArgs e)
+        {
+            await _RunAndShowError(() => RefreshSubNodeContent(e.Node));
+        }
+
+        private async void _tv_directories_AfterSelect(object sender, TreeViewEventArgs e)
+        {
+            await _RunAndShowError(RefreshAll_ListView);
+        }
+
+        private void _lv_items_ColumnClick(object sender, ColumnClickEventArgs e)
+        {
+            // The attributes column has no sorting of its own.
+            if (e.Column <= (Int32)CLVIComparer.ESorting.Size)
+                _lv_items.ListViewItemSorter = new CLVIComparer((CLVIComparer.ESorting)e.Column);
+        }
+
+        /// <summary>
+        /// A double-click on a folder selects its node, which lists it.
+        /// </summary>
+        private async void _lv_items_DoubleClick(object sender, EventArgs e)
+        {
+            if (_lv_items.SelectedItems.Count != 1)
+                return;
+            GALMERIX_FileExplorer.CFileDirectory file_directory = (GALMERIX_FileExplorer.CFileDirectory)_lv_items.SelectedItems[0].Tag;
+            if (!file_directory.IsDirectory)
+                return;
+            TreeNode tn_parent = _tv_directories.SelectedNode;
+            if (tn_parent != null)
+            {
+                await _RunAndShowError(() => RefreshSubNodeContent(tn_parent));
+                tn_parent.Expand();
+            }
+            TreeNode tn_item = (tn_parent != null ? tn_parent.Nodes : _tv_directories.Nodes).Cast<TreeNode>().FirstOrDefault(tn => tn.Text.Equals(file_directory.Name, StringComparison.OrdinalIgnoreCase));
+            if (tn_item != null)
+                _tv_directories.SelectedNode = tn_item;
+        }
 
         /// <summary>
         /// Contains file folders in indexing order for both the large and small imagelists.

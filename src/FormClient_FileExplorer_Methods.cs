@@ -2,7 +2,7 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Linq;
 using BrineVex.FileExplorer;
-using BrineVex.FileExplorer.GALMERIX_FileExplorer;
+using static BrineVex.FileExplorer.GALMERIX_FileExplorer;
 using System;
 using System.Threading.Tasks;
 
@@ -156,6 +156,41 @@ namespace BrineVex
         }
 
         /// <summary>
+        /// Lists the selected folder, or the volume's root when no folder is selected.
+        /// </summary>
+        private async Task RefreshAll_ListView(BrineVex.FileExplorer.GALMERIX_FileExplorer.CConfirmation confirmation)
+        {
+            CItem item = (_tv_directories.SelectedNode?.Tag as CItem) ?? _item;
+            if (item == null)
+            {
+                _lv_items.Items.Clear();
+                return;
+            }
+            var list_items = await TaskEx.Run(() => item.GetDictChildFileDirectories(confirmation, CancellationToken.None).Values.ToList());
+            _lv_items.BeginUpdate();
+            _lv_items.Items.Clear();
+            foreach (var file_directory in list_items)
+            {
+                var attributes = FormClient_FileExplorer.CIconReader.ConverAttribute(file_directory.Attributes);
+                _lv_items.Items.Add(new ListViewItem(new[]
+                    {
+                        file_directory.Name,
+                        file_directory.IsDirectory ? GALMERIX_Localization.GetCurrentLocalization("Folder") : System.IO.Path.GetExtension(file_directory.Name).TrimStart('.').ToUpper(),
+                        file_directory.FileInfo.TimeStamp.ToString("yyyy-MM-dd HH:mm:ss"),
+                        file_directory.IsDirectory ? string.Empty : file_directory.FileInfo.Size.ToString("N0"),
+                        ((EDisplayAttributes)file_directory.Attributes).ToString(),
+                    })
+                {
+                    Tag = file_directory,
+                    ImageIndex = file_directory.IsDirectory
+                        ? FormClient_FileExplorer.CIconImageListManager.GetFolderIndex(false, attributes)
+                        : FormClient_FileExplorer.CIconImageListManager.GetFileIndex(System.IO.Path.GetExtension(file_directory.Name), attributes),
+                });
+            }
+            _lv_items.EndUpdate();
+        }
+
+        /// <summary>
         /// Loads only when the node's single child is the "!*!" placeholder, so a node whose
         /// children are already loaded is left alone. No flag guards this method.
         /// </summary>
@@ -188,14 +223,14 @@ namespace BrineVex
         /// expanded state and updated in place, unmatched nodes are removed, and entries left over
         /// become new nodes. dict_items is modified.
         /// </summary>
-        private async Task RefreshAll_Recursive(BrineVex.FileExplorer.GALMERIX_FileExplorer.CConfirmation confirmation, TreeNodeCollection tn_collection, System.Collections.Generic.Dictionary<string, CItem> dict_items)
+        private async Task RefreshAll_Recursive(BrineVex.FileExplorer.GALMERIX_FileExplorer.CConfirmation confirmation, TreeNodeCollection tn_collection, System.Collections.Generic.Dictionary<string, CFileDirectory> dict_items)
         {
             // Takes a copy first, because Remove changes tn_collection while the loop runs.
             var arr_to_check = tn_collection.Cast<TreeNode>().ToList();
             foreach (TreeNode tn_item in arr_to_check)
             {
                 var _item = (CItem)tn_item.Tag;
-                if (dict_items.ContainsKey(_item.Id))
+                if (dict_items.ContainsKey(_item.Name.ToLower()))
                 {
                     // Expanded nodes are refreshed recursively one level down. Each await finishes
                     // before the next node is handled.
@@ -228,14 +263,14 @@ namespace BrineVex
                     }
                     // Removing matched entries leaves only items that have no node yet for the
                     // loop below.
-                    dict_items.Remove(_item.Id);
+                    dict_items.Remove(_item.Name.ToLower());
                 }
                 else
                 {
                     tn_item.Remove();
                 }
             }
-            foreach (var _item in dict_items.Values)
+            foreach (var _item in dict_items.Values.Where(file_directory => file_directory.IsDirectory))
             {
                 var has_children = await Task<bool>.Factory.StartNew(
                     () =>
@@ -243,22 +278,22 @@ namespace BrineVex
                         return _item.HasChildDirectories;
                     }
                 );
-                // In this loop, a node is created only for an item that has subdirectories.
+                // Every directory gets a node; only one with subdirectories gets the placeholder.
+                var tn_item = new TreeNode
+                {
+                    ImageIndex = 1,
+                    SelectedImageIndex = 0,
+                    Text = _item.Name,
+                    Tag = _item,
+                    ToolTipText = _item.Name.ToLower(),
+                };
+                // New nodes start collapsed with the placeholder, so their children are listed
+                // only when they are expanded.
                 if (has_children)
                 {
-                    var tn_item = new TreeNode
-                    {
-                        ImageIndex = 1,
-                        SelectedImageIndex = 0,
-                        Text = _item.ItemName,
-                        Tag = _item,
-                        ToolTipText = _item.Id,
-                    };
-                    // New nodes start collapsed with the placeholder, so their children are listed
-                    // only when they are expanded.
                     tn_item.Nodes.Add("!*!");
-                    tn_collection.Add(tn_item);
                 }
+                tn_collection.Add(tn_item);
             }
         }
     }

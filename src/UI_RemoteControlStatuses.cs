@@ -108,7 +108,7 @@ namespace BrineVex
 				float g_scale = 0f;
 				if (_status.InternetAvailability == CStatus.EInternetAvailability.NotAvailable)
 					r_scale = 1.0f;
-				else if (_status.InternetAvailability == CStatus.EInternetAvailability.AvailableMaybe)
+				else if (_status.InternetAvailability == CStatus.EInternetAvailability.Searching)
 				{ r_scale = 1.0f; g_scale = 1.0f; }
 				else if (_status.InternetAvailability == CStatus.EInternetAvailability.Available)
 					g_scale = 1.0f;
@@ -179,7 +179,7 @@ namespace BrineVex
 						}
 						payload_y += 2;
 						// modem network state
-						if (infoModem.NetworkRegState != CStatus.CInternetProviderInfoModem.ENetworkRegState.NotRegistered)
+						if (infoModem.NetworkRegState != CStatus.CInternetProviderInfoModem.ENetworkRegState.Searching)
 						{
 							if (infoModem.NetworkRegState == CStatus.CInternetProviderInfoModem.ENetworkRegState.Failed)
 								this._is_flashing = true;

@@ -209,7 +209,7 @@ namespace BrineVex
                 cy = 0.005f;
                 for (int i = 0; i < screen._height; i++)
                 {
-                    // A screen narrower than the command line is centred; LIGHTNING's 15 columns
+                    // A screen narrower than the command line is centred; HYBRID's 15 columns
                     // are shifted by half a cell.
                     cx = (float)(screen._cmdline_width - screen._width) * sz_matrix.Width / 2f + 0.005f;
                     for (int j = 0; j < screen._width; j++)

@@ -18,7 +18,7 @@ namespace BrineVex
 
                 switch (this._screen_resolution)
                 {
-                    case GALMERIX_RemoteControl.EScreenResolution.LIGHTNING:
+                    case GALMERIX_RemoteControl.EScreenResolution.HYBRID:
                         this._width = 15;
                         this._height = 6;
                         this._cmdline_width = 16;

@@ -45,8 +45,8 @@ namespace BrineVex.DebugConsole
 
             // Message parts are appended until the end command arrives, whose data is the task
             // name; the collected text then goes out as one message.
-            GALMERIX_Stream.ChannelAsync.RegisterHandler(GALMERIX_Stream.ECommand.DEBUG_LOG_MESSAGE, (id, data) => GALMERIX_DebugConsole._sb_debug_message.Append(GALMERIX_Stream.Encoding.GetString(data)));
-            GALMERIX_Stream.ChannelAsync.RegisterHandler(GALMERIX_Stream.ECommand.DEBUG_LOG_MESSAGE_END, (id, data) =>
+            GALMERIX_Stream.ChannelAsync.RegisterHandler(GALMERIX_Stream.ECommand.ASYNCDC_DBG_MESSAGE, (id, data) => GALMERIX_DebugConsole._sb_debug_message.Append(GALMERIX_Stream.Encoding.GetString(data)));
+            GALMERIX_Stream.ChannelAsync.RegisterHandler(GALMERIX_Stream.ECommand.ASYNCDC_DBG_FLUSH, (id, data) =>
             {
                 GALMERIX_DebugConsole.DBG(GALMERIX_Stream.Encoding.GetString(data), GALMERIX_DebugConsole._sb_debug_message.ToString());
                 GALMERIX_DebugConsole._sb_debug_message = new System.Text.StringBuilder();

@@ -1609,7 +1609,7 @@ namespace BrineVex.FileExplorer {
 					do {
 						cancellation_token.ThrowIfCancellationRequested();
 						/* response: files_amount */
-						_package_response						= GALMERIX_FileExplorer._RequestPackageDefault(confirmation, full_path, EID.READ, ECommand.UCFE_GET_DIRECTORY_CONTENT, BitConverter.GetBytes(session_id_requested));
+						_package_response						= GALMERIX_FileExplorer._RequestPackageDefault(confirmation, full_path, EID.NEXT, ECommand.UCFE_GET_DIRECTORY_CONTENT, BitConverter.GetBytes(session_id_requested));
 						_data_response							= _package_response.Data;
 						if (_package_response.ID != EID.ACKEND && _package_response.ID != EID.ACKCONT) {
 							throw new CInvalidIDOfResponseException(GALMERIX_FileExplorer.TaskName, _package_response);
@@ -1647,7 +1647,7 @@ namespace BrineVex.FileExplorer {
 					try {
 						if (aborted) {
 							/* response: _nop */
-							_package_response					= GALMERIX_FileExplorer._RequestPackageDefault(confirmation, full_path, EID.ABORT, ECommand.UCFE_GET_DIRECTORY_CONTENT, BitConverter.GetBytes(session_id_requested));
+							_package_response					= GALMERIX_FileExplorer._RequestPackageDefault(confirmation, full_path, EID.CAN, ECommand.UCFE_GET_DIRECTORY_CONTENT, BitConverter.GetBytes(session_id_requested));
 							_data_response						= _package_response.Data;
 							if (_data_response.Length != 4) {
 								throw new CResponseInvalidDataLengthException(GALMERIX_FileExplorer.TaskName, _package_response);
@@ -1725,7 +1725,7 @@ namespace BrineVex.FileExplorer {
 						act_reading(_file_info, (seek_pos, length) => {
 								cancellation_token.ThrowIfCancellationRequested();
 								/* response: session_id_validator, [data_size], [data] */
-								_package_response		= GALMERIX_FileExplorer._RequestPackageDefault(confirmation, full_path, EID.READ, ECommand.UCFE_FILE_IO, BitConverter.GetBytes(session_id_requested), BitConverter.GetBytes(seek_pos), BitConverter.GetBytes(length));
+								_package_response		= GALMERIX_FileExplorer._RequestPackageDefault(confirmation, full_path, EID.NEXT, ECommand.UCFE_FILE_IO, BitConverter.GetBytes(session_id_requested), BitConverter.GetBytes(seek_pos), BitConverter.GetBytes(length));
 								_data_response			= _package_response.Data;
 								// A read reply must be exactly the 4-byte session id plus the
 								// requested length. A shorter tail from the terminal is treated as
@@ -1749,7 +1749,7 @@ namespace BrineVex.FileExplorer {
 								cancellation_token.ThrowIfCancellationRequested();
 								/* response: session_id_validator, [bytes_written] */
 								ushort	length					= (ushort) data_to_write.Length;
-								_package_response				= GALMERIX_FileExplorer._RequestPackageDefault(confirmation, full_path, EID.READ, ECommand.UCFE_FILE_IO, BitConverter.GetBytes(session_id_requested), BitConverter.GetBytes(seek_pos), BitConverter.GetBytes(length), data_to_write);
+								_package_response				= GALMERIX_FileExplorer._RequestPackageDefault(confirmation, full_path, EID.NEXT, ECommand.UCFE_FILE_IO, BitConverter.GetBytes(session_id_requested), BitConverter.GetBytes(seek_pos), BitConverter.GetBytes(length), data_to_write);
 								                                // [session_id_validator] + [seek_pos] + [bytes_to_write] + [data_to_write]
 								_data_response					= _package_response.Data;
 								if (_data_response.Length != 4 + 2) {	
@@ -1776,7 +1776,7 @@ namespace BrineVex.FileExplorer {
 							// what the on-close callback receives.
 							try {
 								/* response: session_id_validator, [file_size], [timestamp], [attributes], [file_size] */
-								_package_response				= GALMERIX_FileExplorer._RequestPackageDefault(confirmation, full_path, EID.ABORT, ECommand.UCFE_FILE_IO, BitConverter.GetBytes(session_id_requested));
+								_package_response				= GALMERIX_FileExplorer._RequestPackageDefault(confirmation, full_path, EID.CAN, ECommand.UCFE_FILE_IO, BitConverter.GetBytes(session_id_requested));
 								_data_response					= _package_response.Data;
 								if (_data_response.Length < 4) {
 									throw new CResponseInvalidDataLengthException(GALMERIX_FileExplorer.TaskName, _package_response);
@@ -1857,7 +1857,7 @@ namespace BrineVex.FileExplorer {
 					while (true) {
 						cancellation_token.ThrowIfCancellationRequested();
 						/* response: session_id_validator, transfer_left */
-						_package_response			= GALMERIX_FileExplorer._RequestPackageDefault(confirmation, error_description, EID.READ, ECommand.UCFE_FILE_LOCAL_COPY_OR_MOVE, BitConverter.GetBytes(session_id_requested));
+						_package_response			= GALMERIX_FileExplorer._RequestPackageDefault(confirmation, error_description, EID.NEXT, ECommand.UCFE_FILE_LOCAL_COPY_OR_MOVE, BitConverter.GetBytes(session_id_requested));
 						_data_response				= _package_response.Data;
 						if (_data_response.Length != 4 + 8) {
 							throw new CResponseInvalidDataLengthException(GALMERIX_FileExplorer.TaskName, _package_response);
@@ -1882,7 +1882,7 @@ namespace BrineVex.FileExplorer {
 				finally {
 							try {
 								/* response: session_id_validator, is_deleted_src, is_deleted_dst, [dst_file_info] */
-								_package_response				= GALMERIX_FileExplorer._RequestPackageDefault(confirmation, error_description, EID.ABORT, ECommand.UCFE_FILE_LOCAL_COPY_OR_MOVE, BitConverter.GetBytes(session_id_requested),
+								_package_response				= GALMERIX_FileExplorer._RequestPackageDefault(confirmation, error_description, EID.CAN, ECommand.UCFE_FILE_LOCAL_COPY_OR_MOVE, BitConverter.GetBytes(session_id_requested),
 																		BitConverter.GetBytes(aborted));
 								_data_response					= _package_response.Data;
 								if (_data_response.Length < 4 + 1 + 1) {
@@ -1965,7 +1965,7 @@ namespace BrineVex.FileExplorer {
 			}
 
 			byte[]		path_encoded_requested	= Encoding.GetBytes(full_path);
-			CPackage	package_response		= GALMERIX_FileExplorer._RequestPackageDefault(confirmation, full_path, EID.REQ, ECommand.UCFE_DELETE,
+			CPackage	package_response		= GALMERIX_FileExplorer._RequestPackageDefault(confirmation, full_path, EID.REQ, ECommand.UCFE_REMOVE,
 																BitConverter.GetBytes((ushort) path_encoded_requested.Length), path_encoded_requested);
 			byte[]		data_response			= package_response.Data;
 			/* response: _nop */
@@ -1982,7 +1982,7 @@ namespace BrineVex.FileExplorer {
 			}
 
 			byte[]		path_encoded_requested					= Encoding.GetBytes(full_path);
-			CPackage	package_response						= GALMERIX_FileExplorer._RequestPackageDefault(confirmation, full_path, EID.REQ, ECommand.UCFE_CHANGE_TIMEDATE_ATTRIBUTES, timedate_new.GetBytes(), new byte[1] { (byte) attributes_new },
+			CPackage	package_response						= GALMERIX_FileExplorer._RequestPackageDefault(confirmation, full_path, EID.REQ, ECommand.UCFE_CHANGE_TIMEDATE_ATTRS, timedate_new.GetBytes(), new byte[1] { (byte) attributes_new },
 																	BitConverter.GetBytes((ushort) path_encoded_requested.Length), path_encoded_requested);
 			byte[]		data_response							= package_response.Data;
 			/* response: file_info */

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using BrineVex.Stream;
 
 namespace BrineVex.RemoteControl
@@ -250,8 +251,8 @@ namespace BrineVex.RemoteControl
 		/// </summary>
 		static GALMERIX_RemoteControl()
 		{
-			GALMERIX_Stream.ChannelAsync.RegisterHandler(GALMERIX_Stream.ECommand.GALMERIX_REMOTECONTROL_SENDFRAME, _OnFrame_ScreenSymbols);
-			GALMERIX_Stream.ChannelAsync.RegisterHandler(GALMERIX_Stream.ECommand.GALMERIX_REMOTECONTROL_STATUSFRAME, _OnFrame_Status);
+			GALMERIX_Stream.ChannelAsync.RegisterHandler(GALMERIX_Stream.ECommand.ASYNCRC_SCREEN_FRAME, _OnFrame_ScreenSymbols);
+			GALMERIX_Stream.ChannelAsync.RegisterHandler(GALMERIX_Stream.ECommand.ASYNCRC_STATUS_FRAME, _OnFrame_Status);
 		}
 		private static void _ScreenFrameArrived(EScreenResolution screen_resolution, SSymbol[] symbols)
 		{
@@ -437,20 +438,20 @@ namespace BrineVex.RemoteControl
 		#region public API
 		public static void RequestScreenFrame(bool is_force)
 		{
-			_SendPackage(GALMERIX_Stream.EID.REQ, GALMERIX_Stream.ECommand.GALMERIX_REMOTECONTROL_REQ_SENDFRAME, new[] { new[] { (byte)(is_force ? 1 : 0) } });
+			_SendPackage(GALMERIX_Stream.EID.REQ, GALMERIX_Stream.ECommand.ASYNCRC_SCREEN_REQUEST, new[] { new[] { (byte)(is_force ? 1 : 0) } });
 		}
 		public static void RequestStatusFrame(bool is_force)
 		{
-			_SendPackage(GALMERIX_Stream.EID.REQ, GALMERIX_Stream.ECommand.GALMERIX_REMOTECONTROL_REQ_STATUSFRAME, new[] { new[] { (byte)(is_force ? 1 : 0) } });
+			_SendPackage(GALMERIX_Stream.EID.REQ, GALMERIX_Stream.ECommand.ASYNCRC_STATUS_REQUEST, new[] { new[] { (byte)(is_force ? 1 : 0) } });
 		}
 		public static void SendKeyPress(EKey key)
 		{
-			_SendPackage(GALMERIX_Stream.EID.REQ, GALMERIX_Stream.ECommand.GALMERIX_REMOTECONTROL_KEYPRESSED, new[] { new[] { (byte)key } });
+			_SendPackage(GALMERIX_Stream.EID.REQ, GALMERIX_Stream.ECommand.ASYNCRC_KEYBOARD_FRAME, new[] { new[] { (byte)key } });
 		}
 		public static void SendKeyPresses(params EKey[] keys)
 		{
 			// All keys go in a single package as one byte each, in the given order.
-			_SendPackage(GALMERIX_Stream.EID.REQ, GALMERIX_Stream.ECommand.GALMERIX_REMOTECONTROL_KEYPRESSED, new[] { keys.Select(key => (byte)key).ToArray() });
+			_SendPackage(GALMERIX_Stream.EID.REQ, GALMERIX_Stream.ECommand.ASYNCRC_KEYBOARD_FRAME, new[] { keys.Select(key => (byte)key).ToArray() });
 		}
 		#endregion
 	};
