@@ -46,6 +46,7 @@ namespace BrineVex
             _lv_items.SmallImageList = CIconImageListManager.ImageListSmall;
             _lv_items.LargeImageList = CIconImageListManager.ImageListLarge;
             _lv_items.View = GALMERIX_Settings.FileExplorerListViewView;
+            _lv_items.ListViewItemSorter = new CLVIComparer(CLVIComparer.ESorting.Filename);
             _tscb_volumes.ComboBox.DisplayMember = "Name";
 
             ApplyLocalization();
@@ -182,9 +183,14 @@ namespace BrineVex
             await _RunAndShowError(() => RefreshSubNodeContent(e.Node));
         }
 
+        /// <summary>
+        /// Only a selection by the user lists the folder here; the code that selects a node
+        /// itself lists it afterwards.
+        /// </summary>
         private async void _tv_directories_AfterSelect(object sender, TreeViewEventArgs e)
         {
-            await _RunAndShowError(RefreshAll_ListView);
+            if (e.Action != TreeViewAction.Unknown)
+                await _RunAndShowError(RefreshAll_ListView);
         }
 
         private void _lv_items_ColumnClick(object sender, ColumnClickEventArgs e)
@@ -212,7 +218,10 @@ namespace BrineVex
             }
             TreeNode tn_item = (tn_parent != null ? tn_parent.Nodes : _tv_directories.Nodes).Cast<TreeNode>().FirstOrDefault(tn => tn.Text.Equals(file_directory.Name, StringComparison.OrdinalIgnoreCase));
             if (tn_item != null)
+            {
                 _tv_directories.SelectedNode = tn_item;
+                await _RunAndShowError(RefreshAll_ListView);
+            }
         }
 
         /// <summary>
