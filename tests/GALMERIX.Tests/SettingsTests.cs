@@ -15,24 +15,22 @@ namespace BrineVex.Tests
             GALMERIX_Settings.PointSet("SettingsTests", new Point(12, -34));
             GALMERIX_Settings.FileExplorerListViewView = View.List;
 
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(SettingRegistryPath))
-            {
-                Assert.Equal(12, key.GetValue("SettingsTests_X"));
-                Assert.Equal(-34, key.GetValue("SettingsTests_Y"));
-                Assert.Equal("List", key.GetValue("FileExplorerListViewView"));
-            }
+            RegistryKey key = Registry.CurrentUser.OpenSubKey(SettingRegistryPath);
+            Assert.Equal(12, key.GetValue("SettingsTests_X"));
+            Assert.Equal(-34, key.GetValue("SettingsTests_Y"));
+            Assert.Equal("List", key.GetValue("FileExplorerListViewView"));
             Assert.Equal(new Rectangle(12, -34, 5, 6), GALMERIX_Settings.RectangleGet("SettingsTests", new Rectangle(0, 0, 5, 6)));
         }
 
         [Fact]
         public void WronglyTypedValueFallsBackToItsDefaultAndIsRewritten()
         {
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(SettingRegistryPath))
-                key.SetValue("WrongType_Width", "wide");
+            // Keys are left open: under Mono, closing one marks the key the settings hold as gone.
+            RegistryKey key = Registry.CurrentUser.CreateSubKey(SettingRegistryPath);
+            key.SetValue("WrongType_Width", "wide");
 
             Assert.Equal(new Size(640, 480), GALMERIX_Settings.SizeGet("WrongType", new Size(640, 480)));
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(SettingRegistryPath))
-                Assert.Equal(640, key.GetValue("WrongType_Width"));
+            Assert.Equal(640, key.GetValue("WrongType_Width"));
         }
     }
 }
