@@ -29,12 +29,20 @@ namespace BrineVex
 			this._ch_date = new System.Windows.Forms.ColumnHeader();
 			this._ch_size = new System.Windows.Forms.ColumnHeader();
 			this._ch_attributes = new System.Windows.Forms.ColumnHeader();
+			this._cms_items = new System.Windows.Forms.ContextMenuStrip(this.components);
+			this._tsmi_copy = new System.Windows.Forms.ToolStripMenuItem();
+			this._tsmi_cut = new System.Windows.Forms.ToolStripMenuItem();
+			this._tsmi_paste = new System.Windows.Forms.ToolStripMenuItem();
+			this._tss_transfer = new System.Windows.Forms.ToolStripSeparator();
+			this._tsmi_download_to = new System.Windows.Forms.ToolStripMenuItem();
+			this._tsmi_upload = new System.Windows.Forms.ToolStripMenuItem();
 			this._ss_status = new System.Windows.Forms.StatusStrip();
 			this._tssl_info = new System.Windows.Forms.ToolStripStatusLabel();
 			this._ts_tools.SuspendLayout();
 			this._sc_main.Panel1.SuspendLayout();
 			this._sc_main.Panel2.SuspendLayout();
 			this._sc_main.SuspendLayout();
+			this._cms_items.SuspendLayout();
 			this._ss_status.SuspendLayout();
 			this.SuspendLayout();
 			// 
@@ -72,6 +80,8 @@ namespace BrineVex
 			// 
 			// _tv_directories
 			// 
+			this._tv_directories.AllowDrop = true;
+			this._tv_directories.ContextMenuStrip = this._cms_items;
 			this._tv_directories.Dock = System.Windows.Forms.DockStyle.Fill;
 			this._tv_directories.HideSelection = false;
 			this._tv_directories.Name = "_tv_directories";
@@ -79,6 +89,9 @@ namespace BrineVex
 			this._tv_directories.TabIndex = 0;
 			this._tv_directories.BeforeExpand += new System.Windows.Forms.TreeViewCancelEventHandler(this._tv_directories_BeforeExpand);
 			this._tv_directories.AfterSelect += new System.Windows.Forms.TreeViewEventHandler(this._tv_directories_AfterSelect);
+			this._tv_directories.DragDrop += new System.Windows.Forms.DragEventHandler(this._tv_directories_DragDrop);
+			this._tv_directories.DragEnter += new System.Windows.Forms.DragEventHandler(this._DragOver);
+			this._tv_directories.DragOver += new System.Windows.Forms.DragEventHandler(this._DragOver);
 			// 
 			// _lv_items
 			// 
@@ -88,6 +101,8 @@ namespace BrineVex
 			this._ch_date,
 			this._ch_size,
 			this._ch_attributes});
+			this._lv_items.AllowDrop = true;
+			this._lv_items.ContextMenuStrip = this._cms_items;
 			this._lv_items.Dock = System.Windows.Forms.DockStyle.Fill;
 			this._lv_items.FullRowSelect = true;
 			this._lv_items.HideSelection = false;
@@ -95,6 +110,11 @@ namespace BrineVex
 			this._lv_items.TabIndex = 1;
 			this._lv_items.ColumnClick += new System.Windows.Forms.ColumnClickEventHandler(this._lv_items_ColumnClick);
 			this._lv_items.DoubleClick += new System.EventHandler(this._lv_items_DoubleClick);
+			this._lv_items.ItemDrag += new System.Windows.Forms.ItemDragEventHandler(this._lv_items_ItemDrag);
+			this._lv_items.QueryContinueDrag += new System.Windows.Forms.QueryContinueDragEventHandler(this._lv_items_QueryContinueDrag);
+			this._lv_items.DragDrop += new System.Windows.Forms.DragEventHandler(this._lv_items_DragDrop);
+			this._lv_items.DragEnter += new System.Windows.Forms.DragEventHandler(this._DragOver);
+			this._lv_items.DragOver += new System.Windows.Forms.DragEventHandler(this._DragOver);
 			// 
 			// _ch_name
 			// 
@@ -116,6 +136,49 @@ namespace BrineVex
 			// _ch_attributes
 			// 
 			this._ch_attributes.Width = 70;
+			// 
+			// _cms_items
+			// 
+			this._cms_items.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
+			this._tsmi_copy,
+			this._tsmi_cut,
+			this._tsmi_paste,
+			this._tss_transfer,
+			this._tsmi_download_to,
+			this._tsmi_upload});
+			this._cms_items.Name = "_cms_items";
+			// 
+			// _tsmi_copy
+			// 
+			this._tsmi_copy.Name = "_tsmi_copy";
+			this._tsmi_copy.ShortcutKeyDisplayString = "Ctrl+C";
+			this._tsmi_copy.Click += new System.EventHandler(this._tsmi_copy_Click);
+			// 
+			// _tsmi_cut
+			// 
+			this._tsmi_cut.Name = "_tsmi_cut";
+			this._tsmi_cut.ShortcutKeyDisplayString = "Ctrl+X";
+			this._tsmi_cut.Click += new System.EventHandler(this._tsmi_cut_Click);
+			// 
+			// _tsmi_paste
+			// 
+			this._tsmi_paste.Name = "_tsmi_paste";
+			this._tsmi_paste.ShortcutKeyDisplayString = "Ctrl+V";
+			this._tsmi_paste.Click += new System.EventHandler(this._tsmi_paste_Click);
+			// 
+			// _tss_transfer
+			// 
+			this._tss_transfer.Name = "_tss_transfer";
+			// 
+			// _tsmi_download_to
+			// 
+			this._tsmi_download_to.Name = "_tsmi_download_to";
+			this._tsmi_download_to.Click += new System.EventHandler(this._tsmi_download_to_Click);
+			// 
+			// _tsmi_upload
+			// 
+			this._tsmi_upload.Name = "_tsmi_upload";
+			this._tsmi_upload.Click += new System.EventHandler(this._tsmi_upload_Click);
 			// 
 			// _ss_status
 			// 
@@ -148,6 +211,7 @@ namespace BrineVex
 			this._sc_main.Panel1.ResumeLayout(false);
 			this._sc_main.Panel2.ResumeLayout(false);
 			this._sc_main.ResumeLayout(false);
+			this._cms_items.ResumeLayout(false);
 			this._ss_status.ResumeLayout(false);
 			this._ss_status.PerformLayout();
 			this.ResumeLayout(false);
@@ -167,6 +231,13 @@ namespace BrineVex
 		private System.Windows.Forms.ColumnHeader _ch_date;
 		private System.Windows.Forms.ColumnHeader _ch_size;
 		private System.Windows.Forms.ColumnHeader _ch_attributes;
+		private System.Windows.Forms.ContextMenuStrip _cms_items;
+		private System.Windows.Forms.ToolStripMenuItem _tsmi_copy;
+		private System.Windows.Forms.ToolStripMenuItem _tsmi_cut;
+		private System.Windows.Forms.ToolStripMenuItem _tsmi_paste;
+		private System.Windows.Forms.ToolStripSeparator _tss_transfer;
+		private System.Windows.Forms.ToolStripMenuItem _tsmi_download_to;
+		private System.Windows.Forms.ToolStripMenuItem _tsmi_upload;
 		private System.Windows.Forms.StatusStrip _ss_status;
 		private System.Windows.Forms.ToolStripStatusLabel _tssl_info;
 	}

@@ -63,6 +63,11 @@ namespace BrineVex
             _ch_date.Text = GALMERIX_Localization.GetCurrentLocalization("Date");
             _ch_size.Text = GALMERIX_Localization.GetCurrentLocalization("Size");
             _ch_attributes.Text = GALMERIX_Localization.GetCurrentLocalization("Attributes");
+            _tsmi_copy.Text = GALMERIX_Localization.GetCurrentLocalization("Copy");
+            _tsmi_cut.Text = GALMERIX_Localization.GetCurrentLocalization("Cut");
+            _tsmi_paste.Text = GALMERIX_Localization.GetCurrentLocalization("Paste");
+            _tsmi_download_to.Text = GALMERIX_Localization.GetCurrentLocalization("Download to...");
+            _tsmi_upload.Text = GALMERIX_Localization.GetCurrentLocalization("Upload...");
         }
 
         /// <summary>
@@ -160,6 +165,16 @@ namespace BrineVex
                 e.Handled = true;
                 await _RunAndShowError(() => _RefreshAll(true));
             }
+            else if (e.Control && (e.KeyCode == Keys.C || e.KeyCode == Keys.X))
+            {
+                e.Handled = true;
+                _CopyToClipboard(e.KeyCode == Keys.X);
+            }
+            else if (e.Control && e.KeyCode == Keys.V)
+            {
+                e.Handled = true;
+                await _PasteFromClipboard();
+            }
         }
 
         /// <summary>
@@ -184,12 +199,11 @@ namespace BrineVex
         }
 
         /// <summary>
-        /// Only a selection by the user lists the folder here; the code that selects a node
-        /// itself lists it afterwards.
+        /// RefreshAll lists the node it selects itself.
         /// </summary>
         private async void _tv_directories_AfterSelect(object sender, TreeViewEventArgs e)
         {
-            if (e.Action != TreeViewAction.Unknown)
+            if (_flag_refresh_all == 0)
                 await _RunAndShowError(RefreshAll_ListView);
         }
 
@@ -218,11 +232,170 @@ namespace BrineVex
             }
             TreeNode tn_item = (tn_parent != null ? tn_parent.Nodes : _tv_directories.Nodes).Cast<TreeNode>().FirstOrDefault(tn => tn.Text.Equals(file_directory.Name, StringComparison.OrdinalIgnoreCase));
             if (tn_item != null)
-            {
                 _tv_directories.SelectedNode = tn_item;
-                await _RunAndShowError(RefreshAll_ListView);
+        }
+
+        #region - Copy, paste, drag and drop, download and upload -
+
+        /// <summary>
+        /// The folder the list shows: the selected node's, or the volume's root.
+        /// </summary>
+        private GALMERIX_FileExplorer.CItem _ItemShown
+        {
+            get { return (_tv_directories.SelectedNode?.Tag as GALMERIX_FileExplorer.CItem) ?? _item; }
+        }
+
+        private GALMERIX_FileExplorer.CFileDirectory[] _SelectedItems
+        {
+            get { return _lv_items.SelectedItems.Cast<ListViewItem>().Select(lvi => (GALMERIX_FileExplorer.CFileDirectory)lvi.Tag).ToArray(); }
+        }
+
+        /// <summary>
+        /// Data being dragged out of the list, until the drag ends.
+        /// </summary>
+        private CDataObject _data_object_dragged;
+
+        private void _CopyToClipboard(bool do_move)
+        {
+            GALMERIX_FileExplorer.CFileDirectory[] selected_items = _SelectedItems;
+            if (selected_items.Length > 0)
+                Clipboard.SetDataObject(new CDataObject(selected_items, DragDropEffects.Copy) { DoMove = do_move });
+        }
+
+        private async Task _PasteFromClipboard()
+        {
+            IDataObject data_object = Clipboard.GetDataObject();
+            if (data_object != null)
+                await _RunAndShowError(() => _Paste(data_object, _ItemShown, CDataObject.GetDataInt(data_object, CDataObject.ShellClipboardFormats.CFSTR_PREFERREDDROPEFFECT) == (Int32)DragDropEffects.Move));
+        }
+
+        /// <summary>
+        /// The program's own entries are copied or moved on the device; files from outside are
+        /// uploaded. Pasting entries into the folder they came from is refused.
+        /// </summary>
+        private async Task _Paste(IDataObject data_object, GALMERIX_FileExplorer.CItem item_to, bool is_moving)
+        {
+            String[] uniqcmd_files_list = CDataObject.GetGalmerixCmdFilesList(data_object);
+            if (item_to == null)
+                return;
+            if (uniqcmd_files_list != null)
+            {
+                if (!CDataObject.CanPasteInHere(item_to.FullPath, uniqcmd_files_list))
+                {
+                    _tssl_info.Text = GALMERIX_Localization.GetCurrentLocalization("Items cannot be pasted into the folder they came from.");
+                    return;
+                }
+                await FormClient_FileExplorer_Progress.Task_CopyMoveWithinTerminal(GALMERIX_Localization.GetCurrentLocalization(is_moving ? "Move" : "Copy"), item_to,
+                    (confirmation, cancellation_token, progress) => uniqcmd_files_list.Select(full_path => GALMERIX_FileExplorer.GetFileDirectoryByPath(confirmation, cancellation_token, full_path)),
+                    is_moving);
+                await QueueRefreshAllForms(false);
+            }
+            else if (data_object.GetDataPresent(DataFormats.FileDrop))
+            {
+                await _Upload((String[])data_object.GetData(DataFormats.FileDrop), item_to, is_moving);
             }
         }
+
+        private async Task _Upload(String[] local_paths, GALMERIX_FileExplorer.CItem item_to, bool do_delete_source)
+        {
+            await FormClient_FileExplorer_Progress.Task_Upload(GALMERIX_Localization.GetCurrentLocalization("Upload"), item_to,
+                (confirmation, cancellation_token, progress) => local_paths.Select(local_path => Directory.Exists(local_path) ? (FileSystemInfo)new DirectoryInfo(local_path) : new FileInfo(local_path)),
+                do_delete_source);
+            await QueueRefreshAllForms(false);
+        }
+
+        private void _tsmi_copy_Click(object sender, EventArgs e)
+        {
+            _CopyToClipboard(false);
+        }
+
+        private void _tsmi_cut_Click(object sender, EventArgs e)
+        {
+            _CopyToClipboard(true);
+        }
+
+        private async void _tsmi_paste_Click(object sender, EventArgs e)
+        {
+            await _PasteFromClipboard();
+        }
+
+        private async void _tsmi_download_to_Click(object sender, EventArgs e)
+        {
+            GALMERIX_FileExplorer.CFileDirectory[] selected_items = _SelectedItems;
+            if (selected_items.Length == 0)
+                return;
+            String folder_to;
+            using (FolderBrowserDialog dialog = new FolderBrowserDialog())
+            {
+                if (dialog.ShowDialog(this) != DialogResult.OK)
+                    return;
+                folder_to = dialog.SelectedPath;
+            }
+            await _RunAndShowError(async () =>
+            {
+                await FormClient_FileExplorer_Progress.Task_Download(GALMERIX_Localization.GetCurrentLocalization("Download"), folder_to,
+                    (confirmation, cancellation_token, progress) => selected_items, false);
+                await QueueRefreshAllForms(false);
+            });
+        }
+
+        private async void _tsmi_upload_Click(object sender, EventArgs e)
+        {
+            GALMERIX_FileExplorer.CItem item_to = _ItemShown;
+            String[] local_paths;
+            using (OpenFileDialog dialog = new OpenFileDialog { Multiselect = true })
+            {
+                if (item_to == null || dialog.ShowDialog(this) != DialogResult.OK)
+                    return;
+                local_paths = dialog.FileNames;
+            }
+            await _RunAndShowError(() => _Upload(local_paths, item_to, false));
+        }
+
+        /// <summary>
+        /// Dragging entries out offers them as FileDrop too: a target outside the program gets
+        /// them downloaded when it asks for the files after the drop.
+        /// </summary>
+        private void _lv_items_ItemDrag(object sender, ItemDragEventArgs e)
+        {
+            GALMERIX_FileExplorer.CFileDirectory[] selected_items = _SelectedItems;
+            if (selected_items.Length == 0)
+                return;
+            _data_object_dragged = new CDataObject(GALMERIX_Localization.GetCurrentLocalization("Download"), selected_items);
+            DoDragDrop(_data_object_dragged, DragDropEffects.Copy | DragDropEffects.Move);
+            _data_object_dragged = null;
+        }
+
+        private void _lv_items_QueryContinueDrag(object sender, QueryContinueDragEventArgs e)
+        {
+            // The button was released over a target.
+            if (e.Action == DragAction.Drop && _data_object_dragged != null)
+                _data_object_dragged.Drop();
+        }
+
+        /// <summary>
+        /// Shift moves; otherwise the entries are copied.
+        /// </summary>
+        private void _DragOver(object sender, DragEventArgs e)
+        {
+            if (e.Data.GetDataPresent(CDataObject.ShellClipboardFormats.CFSTR_UNIQCMD_FILEDROP) || e.Data.GetDataPresent(DataFormats.FileDrop))
+                e.Effect = (e.KeyState & 4) != 0 ? DragDropEffects.Move : DragDropEffects.Copy;
+            else
+                e.Effect = DragDropEffects.None;
+        }
+
+        private async void _lv_items_DragDrop(object sender, DragEventArgs e)
+        {
+            await _RunAndShowError(() => _Paste(e.Data, _ItemShown, e.Effect == DragDropEffects.Move));
+        }
+
+        private async void _tv_directories_DragDrop(object sender, DragEventArgs e)
+        {
+            TreeNode tn_item = _tv_directories.GetNodeAt(_tv_directories.PointToClient(new Point(e.X, e.Y)));
+            await _RunAndShowError(() => _Paste(e.Data, (tn_item?.Tag as GALMERIX_FileExplorer.CItem) ?? _item, e.Effect == DragDropEffects.Move));
+        }
+
+        #endregion
 
         /// <summary>
         /// Contains file folders in indexing order for both the large and small imagelists.
@@ -709,7 +882,8 @@ namespace BrineVex
                 // that already holds that source.
                 return uniqcmd_filedrop == null || !uniqcmd_filedrop.Any(s =>
                     {
-                        String dir_name = Path.GetDirectoryName(s).TrimEnd('\\');
+                        // Device paths keep backslashes on every platform, so they are split by hand.
+                        String dir_name = s.Substring(0, Math.Max(0, s.LastIndexOf('\\'))).TrimEnd('\\');
                         return target_fullpath.StartsWith(s, StringComparison.OrdinalIgnoreCase) || (!String.IsNullOrWhiteSpace(dir_name) && target_fullpath.Equals(dir_name, StringComparison.OrdinalIgnoreCase));
                     });
             }

@@ -160,7 +160,7 @@ namespace BrineVex
         /// </summary>
         private async Task RefreshAll_ListView(BrineVex.FileExplorer.GALMERIX_FileExplorer.CConfirmation confirmation)
         {
-            CItem item = (_tv_directories.SelectedNode?.Tag as CItem) ?? _item;
+            CItem item = _ItemShown;
             if (item == null)
             {
                 _lv_items.Items.Clear();

@@ -83,8 +83,13 @@ namespace BrineVex
                 {
                     try
                     {
+                        // Mono's WindowsFormsSynchronizationContext hands every continuation to
+                        // the thread that made the first one, so each window's thread gets a
+                        // context of its own that hands them to itself.
+                        WindowsFormsSynchronizationContext.AutoInstall = false;
                         form = new T();
                         IntPtr handle = form.Handle;
+                        SynchronizationContext.SetSynchronizationContext(new CFormSynchronizationContext(form));
                     }
                     catch (Exception e)
                     {
@@ -106,6 +111,34 @@ namespace BrineVex
             if (exception != null)
                 throw new System.Reflection.TargetInvocationException(exception);
             return form;
+        }
+
+        /// <summary>
+        /// Runs continuations on the thread of the form it was made for.
+        /// </summary>
+        private class CFormSynchronizationContext : SynchronizationContext
+        {
+            private readonly Control _control;
+
+            public CFormSynchronizationContext(Control control)
+            {
+                _control = control;
+            }
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                _control.BeginInvoke(callback, state);
+            }
+
+            public override void Send(SendOrPostCallback callback, object state)
+            {
+                _control.Invoke(callback, state);
+            }
+
+            public override SynchronizationContext CreateCopy()
+            {
+                return this;
+            }
         }
 
         /// <summary>
