@@ -113,7 +113,14 @@ namespace BrineVex
                 };
                 discard(_tv_directories.Nodes);
             }
+            // RefreshAll selects the first folder when none is selected; the root stays shown.
+            bool is_root_shown = _tv_directories.SelectedNode == null;
             await RefreshAll();
+            if (is_root_shown)
+            {
+                _tv_directories.SelectedNode = null;
+                await RefreshAll_ListView();
+            }
         }
 
         /// <summary>
@@ -186,11 +193,7 @@ namespace BrineVex
             _tv_directories.Nodes.Clear();
             _lv_items.Items.Clear();
             if (_item != null)
-            {
-                await _RunAndShowError(RefreshAll);
-                _tv_directories.SelectedNode = null;
-                await _RunAndShowError(RefreshAll_ListView);
-            }
+                await _RunAndShowError(() => _RefreshAll(false));
         }
 
         private async void _tv_directories_BeforeExpand(object sender, TreeViewCancelEventArgs e)
