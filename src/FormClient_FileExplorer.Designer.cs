@@ -36,6 +36,20 @@ namespace BrineVex
 			this._tss_transfer = new System.Windows.Forms.ToolStripSeparator();
 			this._tsmi_download_to = new System.Windows.Forms.ToolStripMenuItem();
 			this._tsmi_upload = new System.Windows.Forms.ToolStripMenuItem();
+			this._tss_edit = new System.Windows.Forms.ToolStripSeparator();
+			this._tsmi_edit = new System.Windows.Forms.ToolStripMenuItem();
+			this._tsmi_new_folder = new System.Windows.Forms.ToolStripMenuItem();
+			this._tsmi_rename = new System.Windows.Forms.ToolStripMenuItem();
+			this._tsmi_delete = new System.Windows.Forms.ToolStripMenuItem();
+			this._tsmi_attributes = new System.Windows.Forms.ToolStripMenuItem();
+			this._tss_device = new System.Windows.Forms.ToolStripSeparator();
+			this._tsmi_format = new System.Windows.Forms.ToolStripMenuItem();
+			this._tsmi_view = new System.Windows.Forms.ToolStripMenuItem();
+			this._tsmi_view_details = new System.Windows.Forms.ToolStripMenuItem();
+			this._tsmi_view_list = new System.Windows.Forms.ToolStripMenuItem();
+			this._tsmi_view_small_icons = new System.Windows.Forms.ToolStripMenuItem();
+			this._tsmi_view_large_icons = new System.Windows.Forms.ToolStripMenuItem();
+			this._timer_watched = new System.Windows.Forms.Timer(this.components);
 			this._ss_status = new System.Windows.Forms.StatusStrip();
 			this._tssl_info = new System.Windows.Forms.ToolStripStatusLabel();
 			this._ts_tools.SuspendLayout();
@@ -105,11 +119,14 @@ namespace BrineVex
 			this._lv_items.ContextMenuStrip = this._cms_items;
 			this._lv_items.Dock = System.Windows.Forms.DockStyle.Fill;
 			this._lv_items.FullRowSelect = true;
+			this._lv_items.LabelEdit = true;
 			this._lv_items.HideSelection = false;
 			this._lv_items.Name = "_lv_items";
 			this._lv_items.TabIndex = 1;
 			this._lv_items.ColumnClick += new System.Windows.Forms.ColumnClickEventHandler(this._lv_items_ColumnClick);
 			this._lv_items.DoubleClick += new System.EventHandler(this._lv_items_DoubleClick);
+			this._lv_items.BeforeLabelEdit += new System.Windows.Forms.LabelEditEventHandler(this._lv_items_BeforeLabelEdit);
+			this._lv_items.AfterLabelEdit += new System.Windows.Forms.LabelEditEventHandler(this._lv_items_AfterLabelEdit);
 			this._lv_items.ItemDrag += new System.Windows.Forms.ItemDragEventHandler(this._lv_items_ItemDrag);
 			this._lv_items.QueryContinueDrag += new System.Windows.Forms.QueryContinueDragEventHandler(this._lv_items_QueryContinueDrag);
 			this._lv_items.DragDrop += new System.Windows.Forms.DragEventHandler(this._lv_items_DragDrop);
@@ -145,7 +162,16 @@ namespace BrineVex
 			this._tsmi_paste,
 			this._tss_transfer,
 			this._tsmi_download_to,
-			this._tsmi_upload});
+			this._tsmi_upload,
+			this._tss_edit,
+			this._tsmi_edit,
+			this._tsmi_new_folder,
+			this._tsmi_rename,
+			this._tsmi_delete,
+			this._tsmi_attributes,
+			this._tss_device,
+			this._tsmi_format,
+			this._tsmi_view});
 			this._cms_items.Name = "_cms_items";
 			// 
 			// _tsmi_copy
@@ -179,6 +205,81 @@ namespace BrineVex
 			// 
 			this._tsmi_upload.Name = "_tsmi_upload";
 			this._tsmi_upload.Click += new System.EventHandler(this._tsmi_upload_Click);
+			// 
+			// _tsmi_edit
+			// 
+			this._tsmi_edit.Name = "_tsmi_edit";
+			this._tsmi_edit.ShortcutKeyDisplayString = "Enter";
+			this._tsmi_edit.Click += new System.EventHandler(this._tsmi_edit_Click);
+			// 
+			// _tsmi_new_folder
+			// 
+			this._tsmi_new_folder.Name = "_tsmi_new_folder";
+			this._tsmi_new_folder.ShortcutKeyDisplayString = "Ctrl+Shift+N";
+			this._tsmi_new_folder.Click += new System.EventHandler(this._tsmi_new_folder_Click);
+			// 
+			// _tsmi_rename
+			// 
+			this._tsmi_rename.Name = "_tsmi_rename";
+			this._tsmi_rename.ShortcutKeyDisplayString = "F2";
+			this._tsmi_rename.Click += new System.EventHandler(this._tsmi_rename_Click);
+			// 
+			// _tsmi_delete
+			// 
+			this._tsmi_delete.Name = "_tsmi_delete";
+			this._tsmi_delete.ShortcutKeyDisplayString = "Del";
+			this._tsmi_delete.Click += new System.EventHandler(this._tsmi_delete_Click);
+			// 
+			// _tsmi_attributes
+			// 
+			this._tsmi_attributes.Name = "_tsmi_attributes";
+			this._tsmi_attributes.ShortcutKeyDisplayString = "Alt+Enter";
+			this._tsmi_attributes.Click += new System.EventHandler(this._tsmi_attributes_Click);
+			// 
+			// _tsmi_format
+			// 
+			this._tsmi_format.Name = "_tsmi_format";
+			this._tsmi_format.Click += new System.EventHandler(this._tsmi_format_Click);
+			// 
+			// _tsmi_view
+			// 
+			this._tsmi_view.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+			this._tsmi_view_details,
+			this._tsmi_view_list,
+			this._tsmi_view_small_icons,
+			this._tsmi_view_large_icons});
+			this._tsmi_view.Name = "_tsmi_view";
+			this._tsmi_view.DropDownOpening += new System.EventHandler(this._tsmi_view_DropDownOpening);
+			// 
+			// _tsmi_view_details
+			// 
+			this._tsmi_view_details.Name = "_tsmi_view_details";
+			this._tsmi_view_details.Tag = System.Windows.Forms.View.Details;
+			this._tsmi_view_details.Click += new System.EventHandler(this._tsmi_view_Click);
+			// 
+			// _tsmi_view_list
+			// 
+			this._tsmi_view_list.Name = "_tsmi_view_list";
+			this._tsmi_view_list.Tag = System.Windows.Forms.View.List;
+			this._tsmi_view_list.Click += new System.EventHandler(this._tsmi_view_Click);
+			// 
+			// _tsmi_view_small_icons
+			// 
+			this._tsmi_view_small_icons.Name = "_tsmi_view_small_icons";
+			this._tsmi_view_small_icons.Tag = System.Windows.Forms.View.SmallIcon;
+			this._tsmi_view_small_icons.Click += new System.EventHandler(this._tsmi_view_Click);
+			// 
+			// _tsmi_view_large_icons
+			// 
+			this._tsmi_view_large_icons.Name = "_tsmi_view_large_icons";
+			this._tsmi_view_large_icons.Tag = System.Windows.Forms.View.LargeIcon;
+			this._tsmi_view_large_icons.Click += new System.EventHandler(this._tsmi_view_Click);
+			// 
+			// _timer_watched
+			// 
+			this._timer_watched.Enabled = true;
+			this._timer_watched.Interval = 1000;
+			this._timer_watched.Tick += new System.EventHandler(this._timer_watched_Tick);
 			// 
 			// _ss_status
 			// 
@@ -238,6 +339,20 @@ namespace BrineVex
 		private System.Windows.Forms.ToolStripSeparator _tss_transfer;
 		private System.Windows.Forms.ToolStripMenuItem _tsmi_download_to;
 		private System.Windows.Forms.ToolStripMenuItem _tsmi_upload;
+		private System.Windows.Forms.ToolStripSeparator _tss_edit;
+		private System.Windows.Forms.ToolStripMenuItem _tsmi_edit;
+		private System.Windows.Forms.ToolStripMenuItem _tsmi_new_folder;
+		private System.Windows.Forms.ToolStripMenuItem _tsmi_rename;
+		private System.Windows.Forms.ToolStripMenuItem _tsmi_delete;
+		private System.Windows.Forms.ToolStripMenuItem _tsmi_attributes;
+		private System.Windows.Forms.ToolStripSeparator _tss_device;
+		private System.Windows.Forms.ToolStripMenuItem _tsmi_format;
+		private System.Windows.Forms.ToolStripMenuItem _tsmi_view;
+		private System.Windows.Forms.ToolStripMenuItem _tsmi_view_details;
+		private System.Windows.Forms.ToolStripMenuItem _tsmi_view_list;
+		private System.Windows.Forms.ToolStripMenuItem _tsmi_view_small_icons;
+		private System.Windows.Forms.ToolStripMenuItem _tsmi_view_large_icons;
+		private System.Windows.Forms.Timer _timer_watched;
 		private System.Windows.Forms.StatusStrip _ss_status;
 		private System.Windows.Forms.ToolStripStatusLabel _tssl_info;
 	}

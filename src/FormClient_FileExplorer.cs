@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -68,6 +69,17 @@ namespace BrineVex
             _tsmi_paste.Text = GALMERIX_Localization.GetCurrentLocalization("Paste");
             _tsmi_download_to.Text = GALMERIX_Localization.GetCurrentLocalization("Download to...");
             _tsmi_upload.Text = GALMERIX_Localization.GetCurrentLocalization("Upload...");
+            _tsmi_edit.Text = GALMERIX_Localization.GetCurrentLocalization("Edit");
+            _tsmi_new_folder.Text = GALMERIX_Localization.GetCurrentLocalization("New folder");
+            _tsmi_rename.Text = GALMERIX_Localization.GetCurrentLocalization("Rename");
+            _tsmi_delete.Text = GALMERIX_Localization.GetCurrentLocalization("Delete");
+            _tsmi_attributes.Text = GALMERIX_Localization.GetCurrentLocalization("Attributes...");
+            _tsmi_format.Text = GALMERIX_Localization.GetCurrentLocalization("Format DataFlash and reset");
+            _tsmi_view.Text = GALMERIX_Localization.GetCurrentLocalization("View");
+            _tsmi_view_details.Text = GALMERIX_Localization.GetCurrentLocalization("Details");
+            _tsmi_view_list.Text = GALMERIX_Localization.GetCurrentLocalization("List");
+            _tsmi_view_small_icons.Text = GALMERIX_Localization.GetCurrentLocalization("Small icons");
+            _tsmi_view_large_icons.Text = GALMERIX_Localization.GetCurrentLocalization("Large icons");
         }
 
         /// <summary>
@@ -159,14 +171,24 @@ namespace BrineVex
             await _RunAndShowError(_LoadVolumes);
         }
 
+        /// <summary>
+        /// The copies made for editing are cleared when the last explorer window closes.
+        /// </summary>
         private void FormClient_FileExplorer_FormClosed(object sender, FormClosedEventArgs e)
         {
             lock (_list_forms)
+            {
                 _list_forms.Remove(this);
+                if (_list_forms.Count == 0)
+                    GALMERIX_FileExplorer.ClearCachedFiles();
+            }
         }
 
         private async void FormClient_FileExplorer_KeyDown(object sender, KeyEventArgs e)
         {
+            // While a name is edited in the list, the keys are the edit box's.
+            if (_is_label_editing)
+                return;
             if (e.KeyCode == Keys.F5)
             {
                 e.Handled = true;
@@ -181,6 +203,26 @@ namespace BrineVex
             {
                 e.Handled = true;
                 await _PasteFromClipboard();
+            }
+            else if (e.Control && e.Shift && e.KeyCode == Keys.N)
+            {
+                e.Handled = true;
+                await _RunAndShowError(_NewFolder);
+            }
+            else if (e.KeyCode == Keys.F2)
+            {
+                e.Handled = true;
+                _BeginRename();
+            }
+            else if (e.KeyCode == Keys.Delete && _lv_items.Focused)
+            {
+                e.Handled = true;
+                await _RunAndShowError(_Delete);
+            }
+            else if (e.KeyCode == Keys.Enter && _lv_items.Focused)
+            {
+                e.Handled = true;
+                await _RunAndShowError(e.Alt ? (Func<Task>)_ChangeAttributes : _OpenSelected);
             }
         }
 
@@ -217,26 +259,191 @@ namespace BrineVex
                 _lv_items.ListViewItemSorter = new CLVIComparer((CLVIComparer.ESorting)e.Column);
         }
 
-        /// <summary>
-        /// A double-click on a folder selects its node, which lists it.
-        /// </summary>
         private async void _lv_items_DoubleClick(object sender, EventArgs e)
+        {
+            await _RunAndShowError(_OpenSelected);
+        }
+
+        /// <summary>
+        /// A folder is opened by selecting its node, which lists it; a file is edited.
+        /// </summary>
+        private async Task _OpenSelected()
         {
             if (_lv_items.SelectedItems.Count != 1)
                 return;
             GALMERIX_FileExplorer.CFileDirectory file_directory = (GALMERIX_FileExplorer.CFileDirectory)_lv_items.SelectedItems[0].Tag;
             if (!file_directory.IsDirectory)
+            {
+                await _Edit(file_directory);
                 return;
+            }
             TreeNode tn_parent = _tv_directories.SelectedNode;
             if (tn_parent != null)
             {
-                await _RunAndShowError(() => RefreshSubNodeContent(tn_parent));
+                await RefreshSubNodeContent(tn_parent);
                 tn_parent.Expand();
             }
             TreeNode tn_item = (tn_parent != null ? tn_parent.Nodes : _tv_directories.Nodes).Cast<TreeNode>().FirstOrDefault(tn => tn.Text.Equals(file_directory.Name, StringComparison.OrdinalIgnoreCase));
             if (tn_item != null)
                 _tv_directories.SelectedNode = tn_item;
         }
+
+        #region - New folder, rename, delete, attributes, edit, format and view -
+
+        private bool _is_label_editing;
+
+        private async Task _NewFolder()
+        {
+            GALMERIX_FileExplorer.CItem item = _ItemShown;
+            if (item == null)
+                return;
+            GALMERIX_FileExplorer.CFileDirectory directory = await TaskEx.Run(() => CreateNewFolder(item));
+            await QueueRefreshAllForms(false);
+            // The new folder's name opens for editing.
+            ListViewItem lvi = _lv_items.Items.Cast<ListViewItem>().FirstOrDefault(lvi_item => lvi_item.Tag == directory);
+            if (lvi != null)
+            {
+                lvi.Selected = true;
+                lvi.BeginEdit();
+            }
+        }
+
+        private void _BeginRename()
+        {
+            if (_lv_items.SelectedItems.Count > 0)
+                _lv_items.SelectedItems[0].BeginEdit();
+        }
+
+        private void _lv_items_BeforeLabelEdit(object sender, LabelEditEventArgs e)
+        {
+            _is_label_editing = true;
+        }
+
+        /// <summary>
+        /// The device may shorten the name, so the list keeps its text until the refresh shows
+        /// the name the device kept.
+        /// </summary>
+        private async void _lv_items_AfterLabelEdit(object sender, LabelEditEventArgs e)
+        {
+            _is_label_editing = false;
+            e.CancelEdit = true;
+            if (String.IsNullOrEmpty(e.Label))
+                return;
+            GALMERIX_FileExplorer.CFileDirectory file_directory = (GALMERIX_FileExplorer.CFileDirectory)_lv_items.Items[e.Item].Tag;
+            String new_name = e.Label;
+            GALMERIX_FileExplorer.CConfirmation confirmation = FormClient_FileExplorer_Confirmations.GenerateConfirmation(this);
+            await _RunAndShowError(async () =>
+            {
+                await TaskEx.Run(() => file_directory.Rename(confirmation, CancellationToken.None, null, new_name));
+                await QueueRefreshAllForms(false);
+            });
+        }
+
+        private async Task _Delete()
+        {
+            GALMERIX_FileExplorer.CFileDirectory[] selected_items = _SelectedItems;
+            if (selected_items.Length == 0)
+                return;
+            await FormClient_FileExplorer_Progress.Task_Delete(GALMERIX_Localization.GetCurrentLocalization("Delete"), (confirmation, cancellation_token, progress) => selected_items);
+            await QueueRefreshAllForms(false);
+        }
+
+        private async Task _ChangeAttributes()
+        {
+            GALMERIX_FileExplorer.CFileDirectory[] selected_items = _SelectedItems;
+            if (selected_items.Length == 0)
+                return;
+            DateTime timestamp;
+            GALMERIX_FileExplorer.EAttributes attributes;
+            using (FormClient_FileExplorer_Attributes form = new FormClient_FileExplorer_Attributes(selected_items[0].FileInfo.TimeStamp, selected_items[0].Attributes))
+            {
+                if (form.ShowDialog(this) != DialogResult.OK)
+                    return;
+                timestamp = form.TimeStamp;
+                attributes = form.Attributes;
+            }
+            await FormClient_FileExplorer_Progress.Task_ChangeTimedateAttrs(GALMERIX_Localization.GetCurrentLocalization("Attributes"), (confirmation, cancellation_token, progress) => selected_items, new GALMERIX_FileExplorer.STimeDate(timestamp), attributes);
+            await QueueRefreshAllForms(false);
+        }
+
+        /// <summary>
+        /// The file is downloaded to its watched copy and the edit tool is started on it; what is
+        /// saved there goes back to the device (see _timer_watched_Tick).
+        /// </summary>
+        private async Task _Edit(GALMERIX_FileExplorer.CFileDirectory file_directory)
+        {
+            GALMERIX_FileExplorer.CFSWEntry fsw_entry = GALMERIX_FileExplorer.AddWatchedFile(file_directory.FullPath);
+            // Writing the copy is no edit.
+            fsw_entry.DateTimeActiveFrom = DateTime.MaxValue;
+            await FormClient_FileExplorer_Progress.Task_RunCustom(GALMERIX_Localization.GetCurrentLocalization("Edit"), (form, cancellation_token, progress) =>
+                file_directory.Download(FormClient_FileExplorer_Confirmations.GenerateConfirmation(form, false), cancellation_token, null, fsw_entry.FullPathLocal));
+            fsw_entry.DateTimeActiveFrom = DateTime.Now;
+            Process.Start(GALMERIX_Settings.FileExplorerEditTool, String.Format("\"{0}\"", fsw_entry.FullPathLocal));
+        }
+
+        private async void _timer_watched_Tick(object sender, EventArgs e)
+        {
+            GALMERIX_FileExplorer.CFSWEntry[] fsw_entries = GALMERIX_FileExplorer.GetChangedFiles();
+            if (fsw_entries.Length == 0)
+                return;
+            await _RunAndShowError(async () =>
+            {
+                await FormClient_FileExplorer_Progress.Task_UploadCustomList(GALMERIX_Localization.GetCurrentLocalization("Upload"), (confirmation, cancellation_token, progress) =>
+                    fsw_entries.Select(fsw_entry => Tuple.Create(GALMERIX_FileExplorer.GetFileDirectoryByPath(confirmation, cancellation_token, fsw_entry.FullPathTerminal), new FileInfo(fsw_entry.FullPathLocal))), false);
+                await QueueRefreshAllForms(false);
+            });
+        }
+
+        private async void _tsmi_edit_Click(object sender, EventArgs e)
+        {
+            await _RunAndShowError(_OpenSelected);
+        }
+
+        private async void _tsmi_new_folder_Click(object sender, EventArgs e)
+        {
+            await _RunAndShowError(_NewFolder);
+        }
+
+        private void _tsmi_rename_Click(object sender, EventArgs e)
+        {
+            _BeginRename();
+        }
+
+        private async void _tsmi_delete_Click(object sender, EventArgs e)
+        {
+            await _RunAndShowError(_Delete);
+        }
+
+        private async void _tsmi_attributes_Click(object sender, EventArgs e)
+        {
+            await _RunAndShowError(_ChangeAttributes);
+        }
+
+        private async void _tsmi_format_Click(object sender, EventArgs e)
+        {
+            if (MessageBox.Show(this, GALMERIX_Localization.GetCurrentLocalization("All files on DataFlash will be lost.\nFormat DataFlash and reset the device?"), GALMERIX_Localization.GetCurrentLocalization("Format DataFlash and reset"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
+                return;
+            GALMERIX_FileExplorer.CConfirmation confirmation = FormClient_FileExplorer_Confirmations.GenerateConfirmation(this);
+            await _RunAndShowError(async () =>
+            {
+                await TaskEx.Run(() => GALMERIX_FileExplorer.FormatDFAndReset(confirmation));
+                GALMERIX_FileExplorer.DiscardDictChildVolumes();
+                await QueueRefreshAllForms(true);
+            });
+        }
+
+        private void _tsmi_view_DropDownOpening(object sender, EventArgs e)
+        {
+            foreach (ToolStripMenuItem tsmi in _tsmi_view.DropDownItems)
+                tsmi.Checked = (View)tsmi.Tag == _lv_items.View;
+        }
+
+        private void _tsmi_view_Click(object sender, EventArgs e)
+        {
+            GALMERIX_Settings.FileExplorerListViewView = _lv_items.View = (View)((ToolStripMenuItem)sender).Tag;
+        }
+
+        #endregion
 
         #region - Copy, paste, drag and drop, download and upload -
 

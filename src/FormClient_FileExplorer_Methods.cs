@@ -232,6 +232,8 @@ namespace BrineVex
                 var _item = (CItem)tn_item.Tag;
                 if (dict_items.ContainsKey(_item.Name.ToLower()))
                 {
+                    // A renamed folder keeps its node under its new name.
+                    tn_item.Text = _item.Name;
                     // Expanded nodes are refreshed recursively one level down. Each await finishes
                     // before the next node is handled.
                     if (tn_item.IsExpanded)
