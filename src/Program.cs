@@ -125,9 +125,18 @@ namespace BrineVex
                 _control = control;
             }
 
+            /// <summary>
+            /// Work for a window that has closed meanwhile is dropped with the window.
+            /// </summary>
             public override void Post(SendOrPostCallback callback, object state)
             {
-                _control.BeginInvoke(callback, state);
+                try
+                {
+                    _control.BeginInvoke(callback, state);
+                }
+                catch (InvalidOperationException)
+                {
+                }
             }
 
             public override void Send(SendOrPostCallback callback, object state)
