@@ -145,8 +145,8 @@ namespace BrineVex.Tests
             TaskCompletionSource<bool> edited = new TaskCompletionSource<bool>();
             form.BeginInvoke((Action)(async () => { await (Task)edit.Invoke(form, new object[] { Entry("0:\\FILE.TXT") }); edited.SetResult(true); }));
             Assert.True(edited.Task.Wait(20000));
-            // The window's timer uploads the saved copy.
-            for (int i = 0; i < 100 && File.ReadAllText(_device.PathOf("0/FILE.TXT")) == "file"; i++)
+            // The window's timer uploads the saved copy in a progress dialog.
+            for (int i = 0; i < 100 && (File.ReadAllText(_device.PathOf("0/FILE.TXT")) != "fileedited\n" || Application.OpenForms.OfType<FormClient_FileExplorer_Progress>().Any()); i++)
                 Thread.Sleep(100);
             form.Invoke((Action)form.Close);
 
