@@ -1088,13 +1088,13 @@ namespace BrineVex
             public static Boolean CanPasteInHere(String target_fullpath, String[] uniqcmd_filedrop)
             {
                 // A null list (no GALMERIXCmd FileDrop data) allows the paste. Otherwise the paste
-                // is refused when the target path starts with a source path, or equals the folder
+                // is refused when the target is a source or lies under one, or equals the folder
                 // that already holds that source.
                 return uniqcmd_filedrop == null || !uniqcmd_filedrop.Any(s =>
                     {
                         // Device paths keep backslashes on every platform, so they are split by hand.
                         String dir_name = s.Substring(0, Math.Max(0, s.LastIndexOf('\\'))).TrimEnd('\\');
-                        return target_fullpath.StartsWith(s, StringComparison.OrdinalIgnoreCase) || (!String.IsNullOrWhiteSpace(dir_name) && target_fullpath.Equals(dir_name, StringComparison.OrdinalIgnoreCase));
+                        return target_fullpath.Equals(s, StringComparison.OrdinalIgnoreCase) || target_fullpath.StartsWith(s + "\\", StringComparison.OrdinalIgnoreCase) || (!String.IsNullOrWhiteSpace(dir_name) && target_fullpath.Equals(dir_name, StringComparison.OrdinalIgnoreCase));
                     });
             }
 

@@ -125,6 +125,8 @@ namespace BrineVex.Tests
 
             Assert.False(can_paste("0:\\SRC", new[] { "0:\\SRC\\F1.TXT" }));
             Assert.False(can_paste("0:\\SRC\\INNER", new[] { "0:\\SRC" }));
+            Assert.False(can_paste("0:\\SRC", new[] { "0:\\SRC" }));
+            Assert.True(can_paste("1:\\CARDX", new[] { "1:\\CARD" }));
             Assert.True(can_paste("0:\\DST", new[] { "0:\\SRC\\F1.TXT" }));
             Assert.True(can_paste("1:", new[] { "0:\\SRC" }));
         }
