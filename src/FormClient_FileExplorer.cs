@@ -589,7 +589,8 @@ namespace BrineVex
         private void _DragOver(object sender, DragEventArgs e)
         {
             if (e.Data.GetDataPresent(CDataObject.ShellClipboardFormats.CFSTR_UNIQCMD_FILEDROP) || e.Data.GetDataPresent(DataFormats.FileDrop))
-                e.Effect = (e.KeyState & 4) != 0 ? DragDropEffects.Move : DragDropEffects.Copy;
+                // Mono passes no key state during a drag, so Shift is read from the keyboard.
+                e.Effect = (Control.ModifierKeys & Keys.Shift) != 0 ? DragDropEffects.Move : DragDropEffects.Copy;
             else
                 e.Effect = DragDropEffects.None;
         }

@@ -167,6 +167,12 @@ namespace BrineVex
                 return;
             }
             var list_items = await TaskEx.Run(() => item.GetDictChildFileDirectories(confirmation, CancellationToken.None).Values.ToList());
+            // The selection may have changed while the folder was listed; the list follows it.
+            if (_ItemShown != item)
+            {
+                await RefreshAll_ListView(confirmation);
+                return;
+            }
             _lv_items.BeginUpdate();
             _lv_items.Items.Clear();
             foreach (var file_directory in list_items)
@@ -201,7 +207,9 @@ namespace BrineVex
                 var confirmation = FormClient_FileExplorer_Confirmations.GenerateConfirmation(this);
                 var _item = (CItem)tn_item.Tag;
                 // Clearing is queued to the tree's thread while the listing runs in the
-                // background. EndInvoke waits for the clear to finish before new nodes are added.
+                // background. EndInvoke waits for the clear to finish before new nodes are added;
+                // Mono's EndInvoke on the tree's own thread does not run the queue, so the yield
+                // lets the clear run first when the listing was already cached.
                 var async_result = _tv_directories.BeginInvoke((Action)tn_item.Nodes.Clear);
                 var dict_items = await TaskEx.Run(
                     () =>
@@ -212,6 +220,7 @@ namespace BrineVex
                         );
                     }
                 );
+                await TaskEx.Yield();
                 _tv_directories.EndInvoke(async_result);
                 await RefreshAll_Recursive(confirmation, tn_item.Nodes, dict_items);
                 _tssl_info.Text = GALMERIX_Localization.GetCurrentLocalization("Ready.");
