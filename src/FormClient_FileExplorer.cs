@@ -232,6 +232,8 @@ namespace BrineVex
         private async void _tscb_volumes_SelectedIndexChanged(object sender, EventArgs e)
         {
             _item = _tscb_volumes.SelectedItem as GALMERIX_FileExplorer.CVolume;
+            // Mono's tree keeps a selected folder under another after Clear; the volume's root is shown.
+            _tv_directories.SelectedNode = null;
             _tv_directories.Nodes.Clear();
             _lv_items.Items.Clear();
             if (_item != null)

@@ -41,6 +41,9 @@ namespace BrineVex
                         }
                     );
                     await RefreshAll_Recursive(confirmation, _tv_directories.Nodes, dict_items);
+                    // Mono's tree keeps a selected node that left the tree with its parent; it counts as none.
+                    if (_tv_directories.SelectedNode?.TreeView == null)
+                        _tv_directories.SelectedNode = null;
                     // Selects the first root only when nothing is selected, so the file list has a
                     // folder to show.
                     if (_tv_directories.SelectedNode == null)

@@ -30,6 +30,7 @@ namespace BrineVex.Tests
             Directory.CreateDirectory(_device.PathOf("0/MUSIC"));
             File.WriteAllText(_device.PathOf("0/MUSIC/SONG.MP3"), "song");
             Directory.CreateDirectory(_device.PathOf("0/PHOTOS/2024"));
+            File.WriteAllText(_device.PathOf("0/PHOTOS/2024/P.JPG"), "p");
             File.WriteAllText(_device.PathOf("0/FILE.TXT"), "file");
             _device.Connect();
             GALMERIX_FileExplorer.DiscardDictChildVolumes();
@@ -77,6 +78,18 @@ namespace BrineVex.Tests
             Assert.Fail("the window did not get there");
         }
 
+        /// <summary>
+        /// Expands PHOTOS and selects 2024 under it, as a click there does.
+        /// </summary>
+        private void SelectNestedFolder()
+        {
+            TreeNode photos = null;
+            _form.Invoke((Action)(() => { photos = Node("PHOTOS"); photos.Expand(); }));
+            WaitFor(() => photos.Nodes.Count == 1 && photos.Nodes[0].Text == "2024");
+            _form.Invoke((Action)(() => _tree.SelectedNode = photos.Nodes[0]));
+            WaitFor(() => ListShown() == "P.JPG");
+        }
+
         private static void XDoTool(string arguments)
         {
             Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false }).WaitForExit();
@@ -111,6 +124,30 @@ namespace BrineVex.Tests
             }));
 
             WaitFor(() => ListShown() == "SONG.MP3");
+        }
+
+        [Fact]
+        public void ChoosingAVolumeAfterANestedFolderShowsItsRoot()
+        {
+            Directory.CreateDirectory(_device.PathOf("1/DOCS"));
+            File.WriteAllText(_device.PathOf("1/U.TXT"), "u");
+            SelectNestedFolder();
+
+            _form.Invoke((Action)(() => ((ToolStripComboBox)Member("_tscb_volumes")).SelectedIndex = 1));
+
+            WaitFor(() => _tree.SelectedNode == null && _tree.Nodes.Count == 1 && ListShown() == "DOCS U.TXT");
+        }
+
+        [Fact]
+        public void RefreshAfterTheSelectedFoldersParentWasDeletedListsTheFirstFolder()
+        {
+            SelectNestedFolder();
+            Directory.Delete(_device.PathOf("0/PHOTOS"), true);
+
+            // A folder that is gone asks Retry or Abort, so the refresh would not end.
+            Assert.True(FormClient_FileExplorer.QueueRefreshAllForms(true).Wait(10000));
+
+            WaitFor(() => _tree.SelectedNode?.Text == "ATTR" && _list.Items.Count == 30);
         }
 
         [Fact]
