@@ -319,6 +319,9 @@ namespace BrineVex
         private void _lv_items_BeforeLabelEdit(object sender, LabelEditEventArgs e)
         {
             _is_label_editing = true;
+            // Mono's list begins the edit on a right-click on a selected item too; taking the focus back once the click is handled ends it.
+            if (Control.MouseButtons == MouseButtons.Right)
+                BeginInvoke((Action)(() => _lv_items.Focus()));
         }
 
         /// <summary>

@@ -90,6 +90,16 @@ namespace BrineVex.Tests
             WaitFor(() => ListShown() == "P.JPG");
         }
 
+        /// <summary>
+        /// Clicks a little inside the given point of the screen, with a pause that makes no double click.
+        /// </summary>
+        private void Click(Func<Point> point, int button)
+        {
+            Point at = (Point)_form.Invoke(point);
+            XDoTool(String.Format("mousemove --sync {0} {1} click {2}", at.X + 8, at.Y + 4, button));
+            Thread.Sleep(700);
+        }
+
         private static void XDoTool(string arguments)
         {
             Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false }).WaitForExit();
@@ -148,6 +158,35 @@ namespace BrineVex.Tests
             Assert.True(FormClient_FileExplorer.QueueRefreshAllForms(true).Wait(10000));
 
             WaitFor(() => _tree.SelectedNode?.Text == "ATTR" && _list.Items.Count == 30);
+        }
+
+        [Fact]
+        public void RightClickOnASelectedFileLeavesTheNextTreeClickToTheTree()
+        {
+            ToolStripItem copy = (ToolStripItem)Member("_tsmi_copy");
+            XDoTool("windowfocus --sync " + _form.Invoke((Func<IntPtr>)(() => _form.Handle)));
+            Click(() => _list.PointToScreen(_list.Items.Cast<ListViewItem>().Single(lvi => lvi.Text == "FILE.TXT").Position), 1);
+            WaitFor(() => _list.SelectedItems.Count == 1);
+            Click(() => _list.PointToScreen(_list.SelectedItems[0].Position), 3);
+            WaitFor(() => copy.Visible);
+            Click(() => copy.Owner.PointToScreen(copy.Bounds.Location), 1);
+            Click(() => _tree.PointToScreen(Node("MUSIC").Bounds.Location), 1);
+
+            WaitFor(() => _tree.SelectedNode?.Text == "MUSIC" && ListShown() == "SONG.MP3");
+        }
+
+        [Fact]
+        public void F2RenamesTheSelectedFile()
+        {
+            XDoTool("windowfocus --sync " + _form.Invoke((Func<IntPtr>)(() => _form.Handle)));
+            Click(() => _list.PointToScreen(_list.Items.Cast<ListViewItem>().Single(lvi => lvi.Text == "FILE.TXT").Position), 1);
+            XDoTool("key F2");
+            WaitFor(() => (bool)Member("_is_label_editing"));
+            XDoTool("key ctrl+a type NEW.TXT");
+            XDoTool("key Return");
+
+            WaitFor(() => ListShown() == "ATTR MUSIC NEW.TXT PHOTOS");
+            Assert.Equal("file", File.ReadAllText(_device.PathOf("0/NEW.TXT")));
         }
 
         [Fact]
