@@ -926,7 +926,7 @@ namespace BrineVex
             // by lowercase name and is fetched again for every candidate.
             Int32 numbering = 1;
             while (parent_item.GetDictChildFileDirectories(confirmation, CancellationToken.None).ContainsKey(dir_name.ToLower()) && numbering < 100) dir_name = String.Format("NEWDIR{0}", numbering++);
-            if (numbering <= 100) ret_fd = parent_item.CreateDirectoryTerminal(confirmation, CancellationToken.None, null, dir_name, GALMERIX_FileExplorer.STimeDate.Now, GALMERIX_FileExplorer.EAttributes.AM_ARC, ref file_already_exists);
+            if (!parent_item.GetDictChildFileDirectories(confirmation, CancellationToken.None).ContainsKey(dir_name.ToLower())) ret_fd = parent_item.CreateDirectoryTerminal(confirmation, CancellationToken.None, null, dir_name, GALMERIX_FileExplorer.STimeDate.Now, GALMERIX_FileExplorer.EAttributes.AM_ARC, ref file_already_exists);
 
             return ret_fd;
         }

@@ -799,8 +799,12 @@ namespace BrineVex
                                 {
                                     // The local source is deleted only when no confirmation
                                     // exception occurred. For a folder, its children are processed
-                                    // before this, so their own deletes have already run.
-                                    file_system_info.Delete();
+                                    // before this, so their own deletes have already run; a folder
+                                    // that still holds a skipped child stays.
+                                    if(_directory_info==null||!_directory_info.EnumerateFileSystemInfos().Any())
+                                    {
+                                        file_system_info.Delete();
+                                    }
                                 }
                             }
                             catch(GALMERIX_FileExplorer.CConfirmation.CAggregateException ex)
@@ -1138,10 +1142,13 @@ namespace BrineVex
                                                 ref _ask_to_overwrite_folder
                                                 );
 
-                                            // After a same-volume move call, the children are
-                                            // counted as done, because they are not visited one by
-                                            // one on that route.
-                                            _act_skipdir(_dict_child_file_directories);
+                                            // When the single move call moved the folder, the
+                                            // children are counted as done, because they are not
+                                            // visited one by one on that route.
+                                            if(!_file_directory_is_moved)
+                                            {
+                                                _act_skipdir(_dict_child_file_directories);
+                                            }
                                         }
 
                                         // This runs when copying, when the volumes differ, or when

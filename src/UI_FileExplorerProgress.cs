@@ -51,11 +51,13 @@ namespace BrineVex
 				if (path.StartsWith("!r"))
 				{
 					path = path.Substring(2);
-					this._lab_path.Font = new Font(this.Font, FontStyle.Regular);
+					if (this._lab_path.Font.Style != FontStyle.Regular)
+						this._lab_path.Font = new Font(this.Font, FontStyle.Regular);
 				}
 				else
 				{
-					this._lab_path.Font = new Font(this.Font, FontStyle.Bold);
+					if (this._lab_path.Font.Style != FontStyle.Bold)
+						this._lab_path.Font = new Font(this.Font, FontStyle.Bold);
 				}
 				if (path.StartsWith("!e"))
 				{

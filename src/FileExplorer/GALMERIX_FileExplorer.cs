@@ -902,7 +902,7 @@ namespace BrineVex.FileExplorer {
 					// cached entry for the overwritten file is removed as well.
 					if (is_deleted_dst) {
 						if (_item_existing != null) {
-							_dict_child_file_directories_local.Remove(dst_file_info.Name.ToLower());
+							_dict_child_file_directories_local.Remove(_item_existing.Name.ToLower());
 							_item_existing			= null;
 						}
 					}
@@ -2133,31 +2133,36 @@ namespace BrineVex.FileExplorer {
 			GALMERIX_FileExplorer._file_system_watcher	= new FileSystemWatcher(GALMERIX_FileExplorer.TempWatchedFolder, "*.*");
 			GALMERIX_FileExplorer._file_system_watcher.NotifyFilter	= NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Attributes | NotifyFilters.LastWrite;
 			GALMERIX_FileExplorer._file_system_watcher.Changed	+= (sender, args) => {
-					string	changed_local_path_lowercase	= args.FullPath.ToLower();
-					// Changes are ignored until DateTimeActiveFrom, so writes made while the copy
-					// is being set up are not reported as edits.
-					if (GALMERIX_FileExplorer._dict_fsw_entries_local.TryGetValue(changed_local_path_lowercase, out CFSWEntry fsw_entry) && fsw_entry.DateTimeActiveFrom <= DateTime.Now) {
-						if (args.ChangeType == WatcherChangeTypes.Changed) {
-							fsw_entry.State		= CFSWEntry.EState.Changed;
-						}
-						else if (args.ChangeType == WatcherChangeTypes.Created) {
-							fsw_entry.State		= CFSWEntry.EState.New;
-						}
-						else if (args.ChangeType == WatcherChangeTypes.Deleted) {
-							fsw_entry.State		= CFSWEntry.EState.Removed;
+					// AddWatchedFile adds entries under the same lock on another thread.
+					lock (GALMERIX_FileExplorer._mutex_fsw_entries) {
+						string	changed_local_path_lowercase	= args.FullPath.ToLower();
+						// Changes are ignored until DateTimeActiveFrom, so writes made while the copy
+						// is being set up are not reported as edits.
+						if (GALMERIX_FileExplorer._dict_fsw_entries_local.TryGetValue(changed_local_path_lowercase, out CFSWEntry fsw_entry) && fsw_entry.DateTimeActiveFrom <= DateTime.Now) {
+							if (args.ChangeType == WatcherChangeTypes.Changed) {
+								fsw_entry.State		= CFSWEntry.EState.Changed;
+							}
+							else if (args.ChangeType == WatcherChangeTypes.Created) {
+								fsw_entry.State		= CFSWEntry.EState.New;
+							}
+							else if (args.ChangeType == WatcherChangeTypes.Deleted) {
+								fsw_entry.State		= CFSWEntry.EState.Removed;
+							}
 						}
 					}
 				};
 			// A rename marks the old path as removed and the new path as new.
 			GALMERIX_FileExplorer._file_system_watcher.Renamed	+= (sender, args) => {
-					string	renamed_from_local_path_lowercase	= args.OldFullPath.ToLower();
-					if (GALMERIX_FileExplorer._dict_fsw_entries_local.TryGetValue(renamed_from_local_path_lowercase, out CFSWEntry fsw_entry_from) && fsw_entry_from.DateTimeActiveFrom >= DateTime.Now) {
-						fsw_entry_from.State		= CFSWEntry.EState.Removed;
-					}
+					lock (GALMERIX_FileExplorer._mutex_fsw_entries) {
+						string	renamed_from_local_path_lowercase	= args.OldFullPath.ToLower();
+						if (GALMERIX_FileExplorer._dict_fsw_entries_local.TryGetValue(renamed_from_local_path_lowercase, out CFSWEntry fsw_entry_from) && fsw_entry_from.DateTimeActiveFrom <= DateTime.Now) {
+							fsw_entry_from.State		= CFSWEntry.EState.Removed;
+						}
 
-					string	renamed_to_local_path_lowercase	= args.FullPath.ToLower();
-					if (GALMERIX_FileExplorer._dict_fsw_entries_local.TryGetValue(renamed_to_local_path_lowercase, out CFSWEntry fsw_entry_to) && fsw_entry_to.DateTimeActiveFrom >= DateTime.Now) {
-						fsw_entry_to.State			= CFSWEntry.EState.New;
+						string	renamed_to_local_path_lowercase	= args.FullPath.ToLower();
+						if (GALMERIX_FileExplorer._dict_fsw_entries_local.TryGetValue(renamed_to_local_path_lowercase, out CFSWEntry fsw_entry_to) && fsw_entry_to.DateTimeActiveFrom <= DateTime.Now) {
+							fsw_entry_to.State			= CFSWEntry.EState.New;
+						}
 					}
 				};
 			GALMERIX_FileExplorer._file_system_watcher.IncludeSubdirectories	= true;

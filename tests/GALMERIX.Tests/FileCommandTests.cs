@@ -234,6 +234,17 @@ namespace BrineVex.Tests
             for (int i = 0; i < 50 && (changed = GALMERIX_FileExplorer.GetChangedFiles()).Length == 0; i++)
                 Thread.Sleep(100);
             Assert.Contains(fsw_entry, changed);
+
+            // An editor that saves by renaming: the old name is removed and the new one is new.
+            // Mono reports a rename as a deletion and a creation, so the rename is raised as
+            // Windows raises it.
+            var renamed_to = GALMERIX_FileExplorer.AddWatchedFile("0:\\WATCHED" + Guid.NewGuid().ToString("N") + ".TXT");
+            renamed_to.DateTimeActiveFrom = DateTime.Now;
+            FileSystemWatcher watcher = (FileSystemWatcher)typeof(GALMERIX_FileExplorer).GetField("_file_system_watcher", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            typeof(FileSystemWatcher).GetMethod("OnRenamed", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(watcher, new object[] {
+                new RenamedEventArgs(WatcherChangeTypes.Renamed, Path.GetDirectoryName(renamed_to.FullPathLocal), Path.GetFileName(renamed_to.FullPathLocal), Path.GetFileName(fsw_entry.FullPathLocal)) });
+            Assert.Equal(GALMERIX_FileExplorer.CFSWEntry.EState.Removed, fsw_entry.State);
+            Assert.Equal(GALMERIX_FileExplorer.CFSWEntry.EState.New, renamed_to.State);
         }
     }
 }

@@ -100,6 +100,7 @@ namespace BrineVex.Tests
             File.WriteAllText(_device.PathOf("0/SRC/F1.TXT"), "one");
             File.WriteAllText(_device.PathOf("0/SRC/F2.TXT"), "two");
             File.WriteAllText(_device.PathOf("0/SRC/INNER/F3.TXT"), "three");
+            File.WriteAllBytes(_device.PathOf("0/SRC/BIG.BIN"), new byte[10000]);
             Func<string, Func<GALMERIX_FileExplorer.CConfirmation, CancellationToken, IProgress<Tuple<string, float, string, float, string>>, IEnumerable<GALMERIX_FileExplorer.CFileDirectory>>> items =
                 path => (c, ct, p) => new[] { GALMERIX_FileExplorer.GetFileDirectoryByPath(c, ct, path) };
 
@@ -115,6 +116,24 @@ namespace BrineVex.Tests
             Assert.False(Directory.Exists(_device.PathOf("0/SRC/INNER")));
             Assert.Equal("three", File.ReadAllText(_device.PathOf("0/DST/INNER/F3.TXT")));
             Assert.Equal("three", File.ReadAllText(_device.PathOf("1/DST/INNER/F3.TXT")));
+
+            // A copy over DST\F1.TXT cancelled halfway: the device deletes the file, and the
+            // listing drops it too.
+            using (CancellationTokenSource cancel = new CancellationTokenSource())
+            {
+                bool ask = true;
+                Assert.Throws<OperationCanceledException>(() => Item("0:\\DST").CopyMoveWithinDifferentVolume(null, cancel.Token, new CancelOnReport(cancel), false,
+                    GALMERIX_FileExplorer.GetFileDirectoryByPath(null, CancellationToken.None, "0:\\SRC\\BIG.BIN"), "F1.TXT", ref ask));
+            }
+            Assert.False(File.Exists(_device.PathOf("0/DST/F1.TXT")));
+            Assert.False(Item("0:\\DST").GetDictChildFileDirectories(null, CancellationToken.None).ContainsKey("f1.txt"));
+        }
+
+        private sealed class CancelOnReport : IProgress<Tuple<string, ulong, ulong>>
+        {
+            private readonly CancellationTokenSource _cancel;
+            public CancelOnReport(CancellationTokenSource cancel) { _cancel = cancel; }
+            public void Report(Tuple<string, ulong, ulong> value) { _cancel.Cancel(); }
         }
 
         [Fact]
