@@ -73,19 +73,20 @@ namespace BrineVex
 
         /// <summary>
         /// Location and Size are read before base.OnClosed so the values stored are those the
-        /// window had while it was open.
+        /// window had while it was open; a minimized or maximized window stores its normal ones.
         /// </summary>
         protected override void OnClosed(EventArgs e)
             {
+            Rectangle bounds = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
             // Если нужно - сохраняем местоположение
             if (EnableLocationSettings == true)
                 {
-                GALMERIX_Settings.PointSet(GetType().Name, Location);
+                GALMERIX_Settings.PointSet(GetType().Name, bounds.Location);
                 }
             // Если нужно - сохраняем размер
             if (EnableSizeSettings == true)
                 {
-                GALMERIX_Settings.SizeSet(GetType().Name, Size);
+                GALMERIX_Settings.SizeSet(GetType().Name, bounds.Size);
                 }
             //
             base.OnClosed(e);

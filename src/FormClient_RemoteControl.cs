@@ -72,6 +72,7 @@ namespace BrineVex
 				_ui_terminal_screen.BackColor = GALMERIX_Settings.RemoteControlBackColor;
 				_ui_terminal_screen.ForeColor = GALMERIX_Settings.RemoteControlForeColor;
 			}
+			form.Dispose();
 		}
 	}
 }

@@ -217,6 +217,7 @@ namespace BrineVex
                 string key = ii.ToString();
                 if (value_names.Contains(key)) list.Add(_GetSetting<TItem>(registry_key_array, key, default_value));
             }
+            registry_key_array.Close();
 
             return list;
         }
@@ -236,7 +237,7 @@ namespace BrineVex
             }
             catch (Exception)
             {
-                _SetSetting<string>(setting_name, default_value.ToString());
+                _SetSetting<string>(_registry_key, setting_name, default_value.ToString());
 
                 return default_value;
             }
@@ -258,7 +259,7 @@ namespace BrineVex
             }
             catch (Exception)
             {
-                _SetSetting<TType>(setting_name, default_value);
+                _SetSetting<TType>(_registry_key, setting_name, default_value);
 
                 return default_value;
             }
@@ -273,13 +274,15 @@ namespace BrineVex
         {
             RegistryKey registry_key_array = _registry_key.CreateSubKey(setting_name + "_Array");
             // Writing stops at max_items or when the sequence runs out, whichever comes first.
-            // With max_items 10 and three addresses, only "0" to "2" are written.
+            // With max_items 10 and three addresses, only "0" to "2" are written, and "3" to "9"
+            // are deleted.
             IEnumerator<TItem> enumerator = values.GetEnumerator();
             for (int ii = 0; ii < max_items; ++ii)
             {
-                if (!enumerator.MoveNext()) break;
+                if (!enumerator.MoveNext()) { registry_key_array.DeleteValue(ii.ToString(), false); continue; }
                 _SetSetting<TItem>(registry_key_array, ii.ToString(), enumerator.Current);
             }
+            registry_key_array.Close();
         }
 
         private static void _SetSetting<TType>(string setting_name, TType value)

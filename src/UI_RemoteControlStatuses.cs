@@ -16,7 +16,7 @@ namespace BrineVex
 			InitializeComponent();
 			this.SetStyle(ControlStyles.Selectable, false);
 			// Subscribing to a static event keeps this control reachable until the handle is
-			// destroyed, where it unsubscribes.
+			// destroyed, where it unsubscribes; a handle made again subscribes again.
 			GALMERIX_RemoteControl.EventStatusFrameArrived += this.SetStatus;
 			GALMERIX_RemoteControl.RequestStatusFrame(true);
 			this.BackColor = Color.Black;
@@ -29,6 +29,13 @@ namespace BrineVex
 		{
 			GALMERIX_RemoteControl.EventStatusFrameArrived -= this.SetStatus;
 			base.OnHandleDestroyed(e);
+		}
+
+		protected override void OnHandleCreated(EventArgs e)
+		{
+			GALMERIX_RemoteControl.EventStatusFrameArrived -= this.SetStatus;
+			GALMERIX_RemoteControl.EventStatusFrameArrived += this.SetStatus;
+			base.OnHandleCreated(e);
 		}
 
 		public void SetStatus(GALMERIX_RemoteControl.CStatus status)
@@ -46,11 +53,12 @@ namespace BrineVex
 			{
 				_status = null;
 			}
-			// Invoke marshals the repaint to the UI thread and blocks until it finishes; it throws
-			// if the handle does not exist.
-			this.Invoke(new Action(() =>
-			{	this.Refresh();
-			}));
+			// Invoke marshals the repaint to the UI thread and blocks until it finishes. A frame
+			// that comes before the handle is kept and painted when the control first shows.
+			if (this.IsHandleCreated)
+				this.Invoke(new Action(() =>
+				{	this.Refresh();
+				}));
 		}
 
 		private void _timer_updater_Tick(object sender, EventArgs e)
@@ -106,11 +114,11 @@ namespace BrineVex
 
 				float r_scale = 0f;
 				float g_scale = 0f;
-				if (_status.InternetAvailability == CStatus.EInternetAvailability.NotAvailable)
+				if (status.InternetAvailability == CStatus.EInternetAvailability.NotAvailable)
 					r_scale = 1.0f;
-				else if (_status.InternetAvailability == CStatus.EInternetAvailability.Searching)
+				else if (status.InternetAvailability == CStatus.EInternetAvailability.Searching)
 				{ r_scale = 1.0f; g_scale = 1.0f; }
-				else if (_status.InternetAvailability == CStatus.EInternetAvailability.Available)
+				else if (status.InternetAvailability == CStatus.EInternetAvailability.Available)
 					g_scale = 1.0f;
 				UI_RemoteControlStatuses_Paint_DrawIcon(graphics, _img_internet_icon, payload_y, icons_y, r_scale, g_scale, 0.0f);
 				payload_y += 36;

@@ -407,14 +407,15 @@ namespace BrineVex
       /// </summary>
       protected override void OnPaint(PaintEventArgs pevent)
       {
-        System.Windows.Forms.ButtonRenderer.DrawButton(
-          pevent.Graphics,
-          new Rectangle(0,0,Width,Height),
-          _text,
-          new Font("Arial",10,FontStyle.Bold),
-          TextFormatFlags.HorizontalCenter|TextFormatFlags.TextBoxControl|TextFormatFlags.VerticalCenter,
-          false,
-          _is_pressed ? System.Windows.Forms.VisualStyles.PushButtonState.Pressed : _is_mouse_over ? System.Windows.Forms.VisualStyles.PushButtonState.Hot : System.Windows.Forms.VisualStyles.PushButtonState.Normal);
+        using (Font font = new Font("Arial",10,FontStyle.Bold))
+          System.Windows.Forms.ButtonRenderer.DrawButton(
+            pevent.Graphics,
+            new Rectangle(0,0,Width,Height),
+            _text,
+            font,
+            TextFormatFlags.HorizontalCenter|TextFormatFlags.TextBoxControl|TextFormatFlags.VerticalCenter,
+            false,
+            _is_pressed ? System.Windows.Forms.VisualStyles.PushButtonState.Pressed : _is_mouse_over ? System.Windows.Forms.VisualStyles.PushButtonState.Hot : System.Windows.Forms.VisualStyles.PushButtonState.Normal);
       }
     }
     #endregion

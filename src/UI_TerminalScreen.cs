@@ -59,6 +59,9 @@ namespace BrineVex
                         throw new ArgumentException("Invalid format of image", "value");
 
                     this._sz_symbol = new Size(div_w, div_h);
+                    // The images of an earlier font are released.
+                    this._img_font?.Dispose();
+                    this._img_font_inverted?.Dispose();
                     this._img_font = (Image)value.Clone();
                     // Palette returns a copy, so each image keeps its own copy to edit and assigns
                     // it back in _ChangePalette.
@@ -68,6 +71,7 @@ namespace BrineVex
                     // inverted cells.
                     this._img_font_inverted = (Image)value.Clone();
                     this._img_font_palette_inverted = this._img_font_inverted.Palette;
+                    value.Dispose();
 
                     // Change color palette by the form's colors.
 
@@ -105,11 +109,21 @@ namespace BrineVex
             base.OnHandleDestroyed(e);
         }
 
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            // A handle made again after a destroyed one subscribes again; the first one is
+            // already subscribed by the constructor.
+            GALMERIX_RemoteControl.EventScreenFrameArrived -= SetScreen;
+            GALMERIX_RemoteControl.EventScreenFrameArrived += SetScreen;
+            base.OnHandleCreated(e);
+        }
+
 
 
         /// <summary>
         /// This runs on whatever thread raises the frame event, so the repaint is marshalled to the
-        /// UI thread through Invoke.
+        /// UI thread through Invoke. A frame that comes before the handle is kept and painted when
+        /// the control first shows.
         /// </summary>
         public void SetScreen(GALMERIX_RemoteControl.EScreenResolution screen_resolution, GALMERIX_RemoteControl.SSymbol[] symbols)
         {
@@ -130,7 +144,8 @@ namespace BrineVex
                 this._screen = null;
             }
 
-            this.Invoke(new Action(Refresh));
+            if (this.IsHandleCreated)
+                this.Invoke(new Action(Refresh));
         }
 
 

@@ -2,6 +2,8 @@ using System;
 using System.Drawing;
 using System.Linq;
 using System.Net;
+using System.Reflection;
+using System.Windows.Forms;
 using BrineVex.DebugConsole;
 using BrineVex.RemoteControl;
 using Xunit;
@@ -49,6 +51,26 @@ namespace BrineVex.Tests
                 var ethernet = Assert.IsType<GALMERIX_RemoteControl.CStatus.CInternetProviderInfoEthernet>(status.CurrentInternetProviderInfo);
                 Assert.True(ethernet.IsEthernetCableConnected);
                 Assert.Equal(IPAddress.Loopback, ethernet.IPAddress);
+
+                // The window's controls take frames that come before their handles exist, and
+                // still get them after their handles are made again.
+                UI_TerminalScreen terminal_screen = new UI_TerminalScreen();
+                UI_RemoteControlStatuses statuses = new UI_RemoteControlStatuses();
+                terminal_screen.SetScreen(screen.Item1, screen.Item2);
+                statuses.SetStatus(status);
+                Form host = Program.StartNewForm<Form>();
+                MethodInfo recreate_handle = typeof(Control).GetMethod("RecreateHandle", BindingFlags.NonPublic | BindingFlags.Instance);
+                host.Invoke((Action)(() =>
+                {
+                    host.Controls.Add(terminal_screen);
+                    host.Controls.Add(statuses);
+                    recreate_handle.Invoke(terminal_screen, null);
+                    recreate_handle.Invoke(statuses, null);
+                }));
+                Func<string, object[]> subscribers = event_name => ((Delegate)typeof(GALMERIX_RemoteControl).GetField(event_name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).GetInvocationList().Select(handler => handler.Target).ToArray();
+                Assert.Contains(terminal_screen, subscribers("EventScreenFrameArrived"));
+                Assert.Contains(statuses, subscribers("EventStatusFrameArrived"));
+                host.Invoke((Action)host.Close);
             }
         }
 

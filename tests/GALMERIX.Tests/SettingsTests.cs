@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -20,6 +21,12 @@ namespace BrineVex.Tests
             Assert.Equal(-34, key.GetValue("SettingsTests_Y"));
             Assert.Equal("List", key.GetValue("FileExplorerListViewView"));
             Assert.Equal(new Rectangle(12, -34, 5, 6), GALMERIX_Settings.RectangleGet("SettingsTests", new Rectangle(0, 0, 5, 6)));
+
+            // A shorter address list replaces the longer one, as the next start reads it.
+            GALMERIX_Settings.DeviceHostAddresses = new[] { "10.0.0.1:1", "10.0.0.2:2", "10.0.0.3:3" };
+            GALMERIX_Settings.DeviceHostAddresses = new[] { "10.0.0.4:4" };
+            typeof(GALMERIX_Settings).GetField("_device_host_addresses", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            Assert.Equal(new[] { "10.0.0.4:4" }, GALMERIX_Settings.DeviceHostAddresses);
         }
 
         [Fact]
