@@ -335,11 +335,13 @@ namespace BrineVex.Stream
                         {
                             GALMERIX_DebugConsole.DBG(TaskNameErr, "IO exception occurs while ChannelReqular.Request() Communication thread terminated");
                             _DestroyConnection();
+                            throw new CConnectionNotEstablishedException(task_name);
                         }
                         catch (SocketException)
                         {
                             GALMERIX_DebugConsole.DBG(TaskNameErr, "Socket exception occurs while ChannelReqular.Request() Communication thread terminated");
                             _DestroyConnection();
+                            throw new CConnectionNotEstablishedException(task_name);
                         }
                     }
 
@@ -660,6 +662,8 @@ namespace BrineVex.Stream
                     while (count > 0)
                     {
                         read = _socket.Receive(buffer, offset, count, SocketFlags.None);
+                        // Nothing read means the device has closed the connection.
+                        if (read == 0) throw new SocketException((int)SocketError.ConnectionReset);
                         count -= read;
                         offset += read;
                         _bytes_received += (UInt64)read;
@@ -745,6 +749,7 @@ namespace BrineVex.Stream
                     }
                     finally
                     {
+                        _socket.Close();
                         _socket = null;
                     }
                 }
@@ -771,6 +776,9 @@ namespace BrineVex.Stream
             // they are dropped; otherwise the first header would be read from the middle of a
             // packet.
             _DiscardInBuffer();
+            // The thread serves the connection it was started for, and ends once a failed write
+            // elsewhere has torn that one down.
+            object connection = (object)_serial_port ?? _socket;
             try
             {
                 for (;;)
@@ -788,6 +796,7 @@ namespace BrineVex.Stream
                         // is flushed to resynchronise.
                         while (true)
                         {
+                            if (((object)_serial_port ?? _socket) != connection) return;
                             if (timeout != null)
                             {
                                 // timeout
@@ -880,6 +889,13 @@ namespace BrineVex.Stream
                         }
                     }
                     catch (TimeoutException)
+                    {
+                        GALMERIX_DebugConsole.DBG(TaskNameErr, "Packet receiving timeout");
+                        _DiscardInBuffer();
+                    }
+                    // The socket's receive timeout (WouldBlock under Mono) resynchronises the same
+                    // way as the serial port's.
+                    catch (SocketException ex) when (ex.SocketErrorCode == SocketError.TimedOut || ex.SocketErrorCode == SocketError.WouldBlock)
                     {
                         GALMERIX_DebugConsole.DBG(TaskNameErr, "Packet receiving timeout");
                         _DiscardInBuffer();
@@ -1116,14 +1132,23 @@ namespace BrineVex.Stream
                 socket.ReceiveBufferSize = 32768;
                 socket.SendBufferSize = 32768;
 
-                socket.Connect(host, port);
-                // If Connect returns without the socket connected, no thread is started and
-                // IsConnected stays false.
+                try
+                {
+                    socket.Connect(host, port);
+                }
+                catch
+                {
+                    socket.Close();
+                    throw;
+                }
+                // If Connect returns without the socket connected, no thread is started,
+                // IsConnected stays false and the socket is closed.
                 if (socket.Connected)
                 {
                     _socket = socket;
                     _StartConnectionThread();
                 }
+                else socket.Close();
             }
         }
 

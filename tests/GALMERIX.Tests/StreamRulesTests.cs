@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using BrineVex.RemoteControl;
 using BrineVex.Stream;
@@ -71,6 +72,37 @@ namespace BrineVex.Tests
 
             Assert.False(ping(false));
             Assert.True(ping(true));
+        }
+
+        [Fact]
+        public void DeviceThatGoesAwayEndsTheCommunicationThread()
+        {
+            Func<Thread> communication_thread = () => (Thread)typeof(GALMERIX_Stream).GetField("_thread_communication", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
+            // The device closes the connection in the middle of a frame.
+            Thread thread = communication_thread();
+            _device.Send(new byte[] { 0x00, 10, 0 });
+            _device.Close();
+            Assert.True(thread.Join(3000));
+            Assert.False(GALMERIX_Stream.IsConnected);
+
+            // A send fails after the device has reset the connection.
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            GALMERIX_Stream.ConnectTCPIP("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            Socket device = listener.AcceptSocket();
+            listener.Stop();
+            Thread.Sleep(300);
+            thread = communication_thread();
+            device.LingerState = new LingerOption(true, 0);
+            device.Close();
+            for (int i = 0; i < 10 && GALMERIX_Stream.IsConnected; i++)
+            {
+                Thread.Sleep(100);
+                GALMERIX_Stream.ChannelAsync.SendPackage(new GALMERIX_Stream.CPackage(GALMERIX_Stream.EID.REQ, GALMERIX_Stream.EDirection.OUT, GALMERIX_Stream.ECommand.ASYNCDC_PING, new byte[4]), "test");
+            }
+            Assert.False(GALMERIX_Stream.IsConnected);
+            Assert.True(thread.Join(3000));
         }
 
         private static byte[] ScreenFrame(GALMERIX_RemoteControl.EScreenResolution resolution, int cells, int bitmap_bytes, int extra_literals = 0)
