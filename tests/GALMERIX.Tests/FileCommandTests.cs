@@ -38,7 +38,12 @@ namespace BrineVex.Tests
         private static void ResumeWatching()
         {
             Directory.CreateDirectory(GALMERIX_FileExplorer.TempWatchedFolder);
-            ((FileSystemWatcher)typeof(GALMERIX_FileExplorer).GetField("_file_system_watcher", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).EnableRaisingEvents = true;
+            Watcher().EnableRaisingEvents = true;
+        }
+
+        private static FileSystemWatcher Watcher()
+        {
+            return (FileSystemWatcher)typeof(GALMERIX_FileExplorer).GetField("_file_system_watcher", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         }
 
         private static GALMERIX_FileExplorer.CFileDirectory Entry(string full_path)
@@ -240,8 +245,7 @@ namespace BrineVex.Tests
             // Windows raises it.
             var renamed_to = GALMERIX_FileExplorer.AddWatchedFile("0:\\WATCHED" + Guid.NewGuid().ToString("N") + ".TXT");
             renamed_to.DateTimeActiveFrom = DateTime.Now;
-            FileSystemWatcher watcher = (FileSystemWatcher)typeof(GALMERIX_FileExplorer).GetField("_file_system_watcher", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            typeof(FileSystemWatcher).GetMethod("OnRenamed", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(watcher, new object[] {
+            typeof(FileSystemWatcher).GetMethod("OnRenamed", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Watcher(), new object[] {
                 new RenamedEventArgs(WatcherChangeTypes.Renamed, Path.GetDirectoryName(renamed_to.FullPathLocal), Path.GetFileName(renamed_to.FullPathLocal), Path.GetFileName(fsw_entry.FullPathLocal)) });
             Assert.Equal(GALMERIX_FileExplorer.CFSWEntry.EState.Removed, fsw_entry.State);
             Assert.Equal(GALMERIX_FileExplorer.CFSWEntry.EState.New, renamed_to.State);

@@ -19,12 +19,21 @@ namespace BrineVex.Tests
 
         public StreamRulesTests()
         {
+            _device = ConnectToTestDevice();
+        }
+
+        /// <summary>
+        /// Connects the program to a socket of the test's own, which it returns.
+        /// </summary>
+        private static Socket ConnectToTestDevice()
+        {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             GALMERIX_Stream.ConnectTCPIP("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
-            _device = listener.AcceptSocket();
+            Socket device = listener.AcceptSocket();
             listener.Stop();
             Thread.Sleep(300);
+            return device;
         }
 
         public void Dispose()
@@ -87,12 +96,7 @@ namespace BrineVex.Tests
             Assert.False(GALMERIX_Stream.IsConnected);
 
             // A send fails after the device has reset the connection.
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            GALMERIX_Stream.ConnectTCPIP("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
-            Socket device = listener.AcceptSocket();
-            listener.Stop();
-            Thread.Sleep(300);
+            Socket device = ConnectToTestDevice();
             thread = communication_thread();
             device.LingerState = new LingerOption(true, 0);
             device.Close();
