@@ -44,8 +44,7 @@ namespace BrineVex
                 {
                 if (form.IsHandleCreated)
                     {
-                    Action action = new Action(form.ApplyLocalization);
-                    form.BeginInvoke(action);
+                    form.BeginInvoke(new Action(form.ApplyLocalization));
                     }
                 }
             }

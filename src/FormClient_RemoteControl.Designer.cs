@@ -68,7 +68,7 @@ namespace BrineVex
 			this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
 			this.MaximizeBox = false;
 			this.Name = "FormClient_RemoteControl";
-			this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.MDIChild_Console_FormClosed);
+			this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.FormClient_RemoteControl_FormClosed);
 			this.Load += new System.EventHandler(this.FormClient_RemoteControl_Load);
 			this.ResumeLayout(false);
 		}

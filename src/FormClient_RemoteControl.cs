@@ -57,7 +57,7 @@ namespace BrineVex
 			_ui_terminal_keyboard.Focus();
 		}
 
-		private void MDIChild_Console_FormClosed(object sender, FormClosedEventArgs e)
+		private void FormClient_RemoteControl_FormClosed(object sender, FormClosedEventArgs e)
 		{
 			SingletonHandler = null;
 		}

@@ -40,18 +40,17 @@ namespace BrineVex
 				Name = local_xa_name.Value;
 				Language = local_xa_language.Value;
 
-				XAttribute local_xa_name2;
+				XAttribute local_xa_item_name;
 				XAttribute local_xa_localization;
 				String local_str_name;
 				String local_str_localization;
-				foreach(Object local_o in local_xroot.Nodes().OfType<XElement>())
+				foreach(XElement local_xe in local_xroot.Nodes().OfType<XElement>())
 				{
-					XElement local_xe = (XElement)local_o;
-					local_xa_name2 = local_xe.Attribute("Name");
+					local_xa_item_name = local_xe.Attribute("Name");
 					local_xa_localization = local_xe.Attribute("Localization");
-					if(local_xe.Name != "Item" || local_xa_name2 == null || local_xa_localization == null)
+					if(local_xe.Name != "Item" || local_xa_item_name == null || local_xa_localization == null)
 						throw new FormatException("invalid item element or missing attributes.");
-					local_str_name = local_xa_name2.Value.Replace("\\n", "\n");
+					local_str_name = local_xa_item_name.Value.Replace("\\n", "\n");
 					local_str_localization = GALMERIX_Localization._ConvertLocalization(local_xa_localization.Value);
 					// Duplicates are checked after the newline conversion, so two names that
 					// differ only in escaped versus literal newlines count as the same.

@@ -128,16 +128,16 @@ namespace BrineVex
             return new Rectangle(PointGet(name, rc_default.Location), SizeGet(name, rc_default.Size));
         }
 
-        public static void PointSet(string name, Point rc)
+        public static void PointSet(string name, Point pt)
         {
-            _SetSetting<int>(name + "_X", rc.X);
-            _SetSetting<int>(name + "_Y", rc.Y);
+            _SetSetting<int>(name + "_X", pt.X);
+            _SetSetting<int>(name + "_Y", pt.Y);
         }
 
-        public static void SizeSet(string name, Size rc)
+        public static void SizeSet(string name, Size sz)
         {
-            _SetSetting<int>(name + "_Width", rc.Width);
-            _SetSetting<int>(name + "_Height", rc.Height);
+            _SetSetting<int>(name + "_Width", sz.Width);
+            _SetSetting<int>(name + "_Height", sz.Height);
         }
 
         public static void RectangleSet(string name, Rectangle rc)

@@ -106,7 +106,7 @@ namespace BrineVex
 				int font_height = (int)this.Font.GetHeight(graphics);
 				int control_height = this.ClientSize.Height;
 				int base_y = control_height > 24 ? (control_height - 24)>>1 : 0;
-				int payload_y = base_y;
+				int payload_x = base_y;
 				int icons_y = base_y;
 				int icons_bottom = icons_y + 24;
 				int payload_text_y = control_height > font_height ? (control_height - font_height)>>1 : 0;
@@ -120,8 +120,8 @@ namespace BrineVex
 				{ r_scale = 1.0f; g_scale = 1.0f; }
 				else if (status.InternetAvailability == CStatus.EInternetAvailability.Available)
 					g_scale = 1.0f;
-				UI_RemoteControlStatuses_Paint_DrawIcon(graphics, _img_internet_icon, payload_y, icons_y, r_scale, g_scale, 0.0f);
-				payload_y += 36;
+				UI_RemoteControlStatuses_Paint_DrawIcon(graphics, _img_internet_icon, payload_x, icons_y, r_scale, g_scale, 0.0f);
+				payload_x += 36;
 
 				CStatus.CInternetProviderInfoModem infoModem = status.CurrentInternetProviderInfo as CStatus.CInternetProviderInfoModem;
 				CStatus.CInternetProviderInfoWiFi infoWiFi = status.CurrentInternetProviderInfo as CStatus.CInternetProviderInfoWiFi;
@@ -131,7 +131,7 @@ namespace BrineVex
 				{
 					if (infoModem.ModemState != CStatus.CInternetProviderInfoModem.EModemState.FullReady)
 					{	// modem soft problems
-						graphics.DrawString(infoModem.ModemState + " ...", font, Brushes.White, payload_y, payload_text_y);
+						graphics.DrawString(infoModem.ModemState + " ...", font, Brushes.White, payload_x, payload_text_y);
 						return;
 					}
 					if (infoModem.SimCardState != CStatus.CInternetProviderInfoModem.ESimCardState.Found)
@@ -139,8 +139,8 @@ namespace BrineVex
 						this._is_flashing = true;
 						// Odd and even timer counts alternate full and 30 % red, giving a
 						// one-second blink.
-						UI_RemoteControlStatuses_Paint_DrawIcon(graphics, _img_modem_simcard_icon, payload_y, icons_y, (_updater_counter & 1) != 0 ? 1.0f : 0.3f, 0, 0);
-						payload_y += 27;
+						UI_RemoteControlStatuses_Paint_DrawIcon(graphics, _img_modem_simcard_icon, payload_x, icons_y, (_updater_counter & 1) != 0 ? 1.0f : 0.3f, 0, 0);
+						payload_x += 27;
 						string pin_puk_text = null;
 						if (infoModem.SimCardState == CStatus.CInternetProviderInfoModem.ESimCardState.PinRequired)
 							pin_puk_text = GALMERIX_Localization.GetCurrentLocalization("PIN required");
@@ -148,7 +148,7 @@ namespace BrineVex
 							pin_puk_text = GALMERIX_Localization.GetCurrentLocalization("PUK required");
 						if (pin_puk_text != null)
 						{
-							graphics.DrawString(pin_puk_text, font, Brushes.White, payload_y, payload_text_y);
+							graphics.DrawString(pin_puk_text, font, Brushes.White, payload_x, payload_text_y);
 							return;
 						}
 					}
@@ -165,14 +165,14 @@ namespace BrineVex
 						int iG = (int)(255 * g_scale);
 
 						if ((infoModem.Flags & CStatus.CInternetProviderInfoModem.EFlags.IsRoaming) == CStatus.CInternetProviderInfoModem.EFlags.IsRoaming)
-							graphics.FillRectangle(Brushes.SlateBlue, new Rectangle(payload_y, icons_y, 24, 24));
+							graphics.FillRectangle(Brushes.SlateBlue, new Rectangle(payload_x, icons_y, 24, 24));
 						if (qsq == 0)
 							this._is_flashing = true;
-						UI_RemoteControlStatuses_Paint_DrawIcon(graphics, _img_modem_antena_icon, payload_y, icons_y, qsq == 0 ? (_updater_counter & 1) != 0 ? 1.0f : 0.3f : r_scale, g_scale, 0);
-						payload_y += 14;
+						UI_RemoteControlStatuses_Paint_DrawIcon(graphics, _img_modem_antena_icon, payload_x, icons_y, qsq == 0 ? (_updater_counter & 1) != 0 ? 1.0f : 0.3f : r_scale, g_scale, 0);
+						payload_x += 14;
 
-						graphics.DrawString((infoModem.CurrentSIMSlot + 1).ToString(), font, Brushes.White, payload_y, slots_text_y);
-						payload_y += 12;
+						graphics.DrawString((infoModem.CurrentSIMSlot + 1).ToString(), font, Brushes.White, payload_x, slots_text_y);
+						payload_x += 12;
 
 						using (Pen enabled = new Pen(Color.FromArgb(iR, iG, 0), 3))
 						using (Pen disabled = new Pen(Color.FromArgb(32, 32, 32), 3))
@@ -181,32 +181,32 @@ namespace BrineVex
 							// qsq >= i - 1, so qsq 0 still lights one bar.
 							for (int i = 1; i <= 8; ++i)
 							{
-								graphics.DrawLine(qsq >= i - 1 ? enabled : disabled, payload_y, icons_bottom, payload_y, icons_bottom - i*3);
-								payload_y += 4;
+								graphics.DrawLine(qsq >= i - 1 ? enabled : disabled, payload_x, icons_bottom, payload_x, icons_bottom - i*3);
+								payload_x += 4;
 							}
 						}
-						payload_y += 2;
+						payload_x += 2;
 						// modem network state
 						if (infoModem.NetworkRegState != CStatus.CInternetProviderInfoModem.ENetworkRegState.Searching)
 						{
 							if (infoModem.NetworkRegState == CStatus.CInternetProviderInfoModem.ENetworkRegState.Failed)
 								this._is_flashing = true;
-							UI_RemoteControlStatuses_Paint_DrawIcon(graphics, _img_modem_network_icon, payload_y, icons_y, infoModem.NetworkRegState == CStatus.CInternetProviderInfoModem.ENetworkRegState.Failed ? (_updater_counter & 1) != 0 ? 1.0f : 0.3f : 0, infoModem.NetworkRegState == CStatus.CInternetProviderInfoModem.ENetworkRegState.Registered ? 1.0f : 0, 0);
-							payload_y += 27;
+							UI_RemoteControlStatuses_Paint_DrawIcon(graphics, _img_modem_network_icon, payload_x, icons_y, infoModem.NetworkRegState == CStatus.CInternetProviderInfoModem.ENetworkRegState.Failed ? (_updater_counter & 1) != 0 ? 1.0f : 0.3f : 0, infoModem.NetworkRegState == CStatus.CInternetProviderInfoModem.ENetworkRegState.Registered ? 1.0f : 0, 0);
+							payload_x += 27;
 							return;
 						}
 					}
 				}
 				else if (infoWiFi != null)
 				{
-					UI_RemoteControlStatuses_Paint_DrawIcon(graphics, _img_wifi_icon, payload_y, icons_y, 1.0f, 1.0f, 1.0f);
-					payload_y += 27;
+					UI_RemoteControlStatuses_Paint_DrawIcon(graphics, _img_wifi_icon, payload_x, icons_y, 1.0f, 1.0f, 1.0f);
+					payload_x += 27;
 					return;
 				}
 				else if (infoPC != null)
 				{
-					UI_RemoteControlStatuses_Paint_DrawIcon(graphics, _img_pc_icon, payload_y, icons_y, 1.0f, 1.0f, 1.0f);
-					payload_y += 27;
+					UI_RemoteControlStatuses_Paint_DrawIcon(graphics, _img_pc_icon, payload_x, icons_y, 1.0f, 1.0f, 1.0f);
+					payload_x += 27;
 					return;
 				}
 				else if (infoEthernet != null)
@@ -214,22 +214,22 @@ namespace BrineVex
 					if (infoEthernet.IsEthernetCableConnected == false)
 					{
 						this._is_flashing = true;
-						UI_RemoteControlStatuses_Paint_DrawIcon(graphics, _img_ethernet_icon, payload_y, icons_y, (_updater_counter & 1) != 0 ? 1.0f : 0.3f, 0, 0);
-						payload_y += 27;
+						UI_RemoteControlStatuses_Paint_DrawIcon(graphics, _img_ethernet_icon, payload_x, icons_y, (_updater_counter & 1) != 0 ? 1.0f : 0.3f, 0, 0);
+						payload_x += 27;
 						return;
 					}
 					else
 					{
-						UI_RemoteControlStatuses_Paint_DrawIcon(graphics, _img_ethernet_icon, payload_y, icons_y, 1.0f, 1.0f, 1.0f);
-						payload_y += 27;
+						UI_RemoteControlStatuses_Paint_DrawIcon(graphics, _img_ethernet_icon, payload_x, icons_y, 1.0f, 1.0f, 1.0f);
+						payload_x += 27;
 						if (infoEthernet.IPAddress != null)
 						{	// ok, working connection
-							graphics.DrawString(infoEthernet.IPAddress.ToString(), font, Brushes.White, payload_y, payload_text_y);
+							graphics.DrawString(infoEthernet.IPAddress.ToString(), font, Brushes.White, payload_x, payload_text_y);
 							return;
 						}
 						else
 						{	// no DHCP / APIPA
-							graphics.DrawString(GALMERIX_Localization.GetCurrentLocalization("No IP address"), font, Brushes.Red, payload_y, payload_text_y);
+							graphics.DrawString(GALMERIX_Localization.GetCurrentLocalization("No IP address"), font, Brushes.Red, payload_x, payload_text_y);
 						}
 					}
 				}

@@ -332,11 +332,11 @@ namespace BrineVex
           if (kevent.KeyCode == Keys.V && Clipboard.ContainsText())
           {
             // Code page 1251 turns each character into one byte.
-            byte[] array = _encoding.GetBytes(Clipboard.GetText());
+            byte[] bytes = _encoding.GetBytes(Clipboard.GetText());
 
             // Pasting stops at the first byte outside the range. For example, "12\r\n34" sends
             // only '1' and '2'.
-            foreach (byte ch in array)
+            foreach (byte ch in bytes)
             {
               // Only bytes 32–127 and 160–255 pass. The byte is cast straight to EKey, so its
               // value is the key that is sent.
@@ -366,11 +366,11 @@ namespace BrineVex
       }
       protected override void OnKeyPress(KeyPressEventArgs e)
       {
-        byte[] array = _encoding.GetBytes(new char[] { e.KeyChar });
+        byte[] bytes = _encoding.GetBytes(new char[] { e.KeyChar });
         // A character that does not encode to exactly one byte is dropped.
-        if (array.Length == 1)
+        if (bytes.Length == 1)
         {
-          byte ch = array[0];
+          byte ch = bytes[0];
           if ((ch >= 32 && ch <= 127) || (ch >= 128 + 32 && ch <= 255))
             (Parent as UI_TerminalKeyboard)._KeyDown((GALMERIX_RemoteControl.EKey)ch);
         }

@@ -210,10 +210,10 @@ namespace BrineVex
 
             if (this._img_font != null && this._img_font_inverted != null && screen != null)
             {
-                int py;
+                int symbol_idx;
                 float cx, cy;
 
-                py = 0;
+                symbol_idx = 0;
                 // The command line needs one row more than the screen height; for NORMAL the
                 // control is split into 16 columns and 8 rows.
                 SizeF sz_matrix = new SizeF(control_size.Width / ((float)screen._cmdline_width), control_size.Height / ((float)(screen._height + 1)));
@@ -229,7 +229,7 @@ namespace BrineVex
                     cx = (float)(screen._cmdline_width - screen._width) * sz_matrix.Width / 2f + 0.005f;
                     for (int j = 0; j < screen._width; j++)
                     {
-                        UI_TerminalScreen_Paint_DrawSymbol(graphics, screen._symbols[py++], cx, cy, sz_matrix);
+                        UI_TerminalScreen_Paint_DrawSymbol(graphics, screen._symbols[symbol_idx++], cx, cy, sz_matrix);
                         cx += sz_matrix.Width;
                     }
                     cy += sz_matrix.Height;
@@ -238,11 +238,11 @@ namespace BrineVex
                 // Paint the command line.
 
                 cx = 0.005f;
-                // The command-line symbols follow the screen rows in the same array, so py goes on
-                // from where the screen loop stopped.
+                // The command-line symbols follow the screen rows in the same array, so symbol_idx
+                // goes on from where the screen loop stopped.
                 for (int i = 0; i < screen._cmdline_width; i++)
                 {
-                    UI_TerminalScreen_Paint_DrawSymbol(graphics, screen._symbols[py++], cx, cy, sz_matrix);
+                    UI_TerminalScreen_Paint_DrawSymbol(graphics, screen._symbols[symbol_idx++], cx, cy, sz_matrix);
                     cx += sz_matrix.Width;
                 }
             }

@@ -97,14 +97,14 @@ namespace BrineVex.DebugConsole
 
                 foreach (string line in lines)
                 {
-                    GALMERIX_DebugConsole._ScreenFrameArrived(color, task, line);
+                    GALMERIX_DebugConsole._DebugMessageArrived(color, task, line);
                     // Only the first line of a message carries the task name.
                     task = null;
                 }
             }
         }
 
-        private static void _ScreenFrameArrived(Color color, string task_name, string message_line)
+        private static void _DebugMessageArrived(Color color, string task_name, string message_line)
         {
             // The delegate is read once into a local so that a subscriber leaving between the null
             // check and the call cannot cause a null call.

@@ -121,8 +121,6 @@ namespace BrineVex.RemoteControl
 				internal CInternetProviderInfoWiFi(byte[] data, ref int offset)
 					: base(data, ref offset)
 				{
-					int count = data.Length;
-					int idx = offset + _MaxInfoSize;
 				}
 				public override string ToString() { return string.Format("WiFi"); }
 			};
@@ -133,8 +131,6 @@ namespace BrineVex.RemoteControl
 				internal CInternetProviderInfoPC(byte[] data, ref int offset)
 					: base(data, ref offset)
 				{
-					int count = data.Length;
-					int idx = offset + _MaxInfoSize;
 				}
 				public override string ToString() { return string.Format("PC"); }
 			};
@@ -300,7 +296,7 @@ namespace BrineVex.RemoteControl
 							num_rows = 6;
 							num_compressed_columns = 16;
 							num_compressed_rows = 2;
-							_DecodeBits = (data2, idx) => { return BitConverter.ToUInt16(data2, idx); };
+							_DecodeBits = (packet, idx) => { return BitConverter.ToUInt16(packet, idx); };
 						}; break;
 					case EScreenResolution.NORMAL:
 						{
@@ -308,7 +304,7 @@ namespace BrineVex.RemoteControl
 							num_rows = 7;
 							num_compressed_columns = 16;
 							num_compressed_rows = 2;
-							_DecodeBits = (data2, idx) => { return BitConverter.ToUInt16(data2, idx); };
+							_DecodeBits = (packet, idx) => { return BitConverter.ToUInt16(packet, idx); };
 						}; break;
 					case EScreenResolution.DOUBLE:
 						{
@@ -316,7 +312,7 @@ namespace BrineVex.RemoteControl
 							num_rows = 15;
 							num_compressed_columns = 32;
 							num_compressed_rows = 4;
-							_DecodeBits = (data2, idx) => { return BitConverter.ToUInt32(data2, idx); };
+							_DecodeBits = (packet, idx) => { return BitConverter.ToUInt32(packet, idx); };
 						}; break;
 					case EScreenResolution.QUADDAMAGE:
 						{
@@ -324,7 +320,7 @@ namespace BrineVex.RemoteControl
 							num_rows = 31;
 							num_compressed_columns = 64;
 							num_compressed_rows = 8;
-							_DecodeBits = (data2, idx) => { return BitConverter.ToUInt64(data2, idx); };
+							_DecodeBits = (packet, idx) => { return BitConverter.ToUInt64(packet, idx); };
 						}; break;
 					default:
 						{
@@ -391,7 +387,7 @@ namespace BrineVex.RemoteControl
 							// fixed offset.
 							int decompress_idx = data_idx;
 							int screen_i = 0;
-							for (uint c = 0; c < num_rows; c++)
+							for (uint row = 0; row < num_rows; row++)
 							{
 								// Each row's inversion bits are read as one little-endian word of
 								// the resolution's width. Bit 0 maps to the first column of that
@@ -402,17 +398,17 @@ namespace BrineVex.RemoteControl
 								// _DecodeBits.
 								decompress_idx += (int)num_compressed_rows;
 								ulong bit = 0x00000001UL;
-								for (uint r = 0; r < num_columns; r++, bit <<= 1)
+								for (uint column = 0; column < num_columns; column++, bit <<= 1)
 								{
 									screen_symbols[screen_i++] = new SSymbol(symbols[symbol_i++], (block_compressed_bits & bit) == 0x00000000UL ? ESymbolFlags.None : ESymbolFlags.Inverted);
 								}
 							}
 							// The trailing row has its own bitmap block, read the same way.
-							ulong block_compressed_bits2 = _DecodeBits(data, decompress_idx);
-							ulong bit2 = 0x00000001UL;
-							for (uint r = 0; r < num_compressed_columns; r++, bit2 <<= 1)
+							ulong cmdline_compressed_bits = _DecodeBits(data, decompress_idx);
+							ulong cmdline_bit = 0x00000001UL;
+							for (uint column = 0; column < num_compressed_columns; column++, cmdline_bit <<= 1)
 							{
-								screen_symbols[screen_i++] = new SSymbol(symbols[symbol_i++], (block_compressed_bits2 & bit2) == 0x00000000UL ? ESymbolFlags.None : ESymbolFlags.Inverted);
+								screen_symbols[screen_i++] = new SSymbol(symbols[symbol_i++], (cmdline_compressed_bits & cmdline_bit) == 0x00000000UL ? ESymbolFlags.None : ESymbolFlags.Inverted);
 							}
 
 							_ScreenFrameArrived(screen_resolution, screen_symbols);
