@@ -9,9 +9,9 @@ namespace BrineVex.FileExplorer {
 
 	public static class GALMERIX_FileExplorer {
 		public static readonly string	TaskName							= "_sysFileExplorer";
-		public static readonly string	TempFolder1							= Path.Combine(Path.GetTempPath(), System.Windows.Forms.Application.CompanyName, System.Windows.Forms.Application.ProductName);
-		public static readonly string	TempDragAndDropFolder				= Path.Combine(TempFolder1, "FileExplorerDragAndDrop");
-		public static readonly string	TempWatchedFolder					= Path.Combine(TempFolder1, "FileExplorerWatched");
+		public static readonly string	TempFolder							= Path.Combine(Path.GetTempPath(), System.Windows.Forms.Application.CompanyName, System.Windows.Forms.Application.ProductName);
+		public static readonly string	TempDragAndDropFolder				= Path.Combine(TempFolder, "FileExplorerDragAndDrop");
+		public static readonly string	TempWatchedFolder					= Path.Combine(TempFolder, "FileExplorerWatched");
 
 		private static FileSystemWatcher	_file_system_watcher			= null;
 		private static Dictionary<string, CFSWEntry> _dict_fsw_entries_local		= new Dictionary<string, CFSWEntry>();
@@ -39,19 +39,19 @@ namespace BrineVex.FileExplorer {
 			EAttributes	attrs_result	= EAttributes.None;
 
 			if ((attrs & FileAttributes.Archive) == FileAttributes.Archive) {
-				attrs_result |= BrineVex.FileExplorer.GALMERIX_FileExplorer.EAttributes.AM_ARC;
+				attrs_result |= EAttributes.AM_ARC;
 			}
 			if ((attrs & FileAttributes.Directory) == FileAttributes.Directory) {
-				attrs_result |= BrineVex.FileExplorer.GALMERIX_FileExplorer.EAttributes.AM_DIR;
+				attrs_result |= EAttributes.AM_DIR;
 			}
 			if ((attrs & FileAttributes.Hidden) == FileAttributes.Hidden) {
-				attrs_result |= BrineVex.FileExplorer.GALMERIX_FileExplorer.EAttributes.AM_HID;
+				attrs_result |= EAttributes.AM_HID;
 			}
 			if ((attrs & FileAttributes.ReadOnly) == FileAttributes.ReadOnly) {
-				attrs_result |= BrineVex.FileExplorer.GALMERIX_FileExplorer.EAttributes.AM_RDO;
+				attrs_result |= EAttributes.AM_RDO;
 			}
 			if ((attrs & FileAttributes.System) == FileAttributes.System) {
-				attrs_result |= BrineVex.FileExplorer.GALMERIX_FileExplorer.EAttributes.AM_WRO;
+				attrs_result |= EAttributes.AM_WRO;
 			}
 			return attrs_result;
 		}
@@ -61,19 +61,19 @@ namespace BrineVex.FileExplorer {
 		public static FileAttributes ConverAttribute(EAttributes attrs) {
 			FileAttributes	attrs_result	= FileAttributes.Normal;
 
-			if ((attrs & BrineVex.FileExplorer.GALMERIX_FileExplorer.EAttributes.AM_ARC) == BrineVex.FileExplorer.GALMERIX_FileExplorer.EAttributes.AM_ARC) {
+			if ((attrs & EAttributes.AM_ARC) == EAttributes.AM_ARC) {
 				attrs_result |= FileAttributes.Archive;
 			}
-			if ((attrs & BrineVex.FileExplorer.GALMERIX_FileExplorer.EAttributes.AM_DIR) == BrineVex.FileExplorer.GALMERIX_FileExplorer.EAttributes.AM_DIR) {
+			if ((attrs & EAttributes.AM_DIR) == EAttributes.AM_DIR) {
 				attrs_result |= FileAttributes.Directory;
 			}
-			if ((attrs & BrineVex.FileExplorer.GALMERIX_FileExplorer.EAttributes.AM_HID) == BrineVex.FileExplorer.GALMERIX_FileExplorer.EAttributes.AM_HID) {
+			if ((attrs & EAttributes.AM_HID) == EAttributes.AM_HID) {
 				attrs_result |= FileAttributes.Hidden;
 			}
-			if ((attrs & BrineVex.FileExplorer.GALMERIX_FileExplorer.EAttributes.AM_RDO) == BrineVex.FileExplorer.GALMERIX_FileExplorer.EAttributes.AM_RDO) {
+			if ((attrs & EAttributes.AM_RDO) == EAttributes.AM_RDO) {
 				attrs_result |= FileAttributes.ReadOnly;
 			}
-			if ((attrs & BrineVex.FileExplorer.GALMERIX_FileExplorer.EAttributes.AM_WRO) == BrineVex.FileExplorer.GALMERIX_FileExplorer.EAttributes.AM_WRO) {
+			if ((attrs & EAttributes.AM_WRO) == EAttributes.AM_WRO) {
 				attrs_result |= FileAttributes.System;
 			}
 			return attrs_result;
@@ -130,13 +130,13 @@ namespace BrineVex.FileExplorer {
 			public static STimeDate	Now	=> new STimeDate(DateTime.Now);
 
 			public DateTime GetTimeStamp() {
-				return new DateTime(this.Year, this.Month, this.Day, this.Hour, this.Minute, this.Second, (int) this.CentiSecond * 10);
+				return new DateTime(this.Year, this.Month, this.Day, this.Hour, this.Minute, this.Second, this.CentiSecond * 10);
 			}
 			/// <summary>
 			/// Writes the same 8-byte layout that the wire constructor reads.
 			/// </summary>
 			public byte[] GetBytes() {
-				byte[]	data	= new byte[8];
+				byte[]	data	= new byte[StructSize];
 
 				data[0] = this.CentiSecond;
 				data[1] = this.Second;
@@ -1467,8 +1467,8 @@ namespace BrineVex.FileExplorer {
 					try {
 						_PrecessExceptionDefault(confirmation, fullpath, ex);
 					}
-					catch (CConfirmation.CAggregateException apfex) {
-						if (apfex.ConfirmResult != CConfirmation.EConfirmResult.Retry) {
+					catch (CConfirmation.CAggregateException aggregate_ex) {
+						if (aggregate_ex.ConfirmResult != CConfirmation.EConfirmResult.Retry) {
 							throw;
 						}
 					}
@@ -2112,7 +2112,7 @@ namespace BrineVex.FileExplorer {
 			// The watcher is turned off first, so deleting the copies does not mark watched
 			// entries as changed.
 			GALMERIX_FileExplorer._file_system_watcher.EnableRaisingEvents = false;
-			foreach (FileSystemInfo file_system_info in new DirectoryInfo(GALMERIX_FileExplorer.TempFolder1).EnumerateFileSystemInfos("*.*", SearchOption.AllDirectories).Reverse()) {
+			foreach (FileSystemInfo file_system_info in new DirectoryInfo(GALMERIX_FileExplorer.TempFolder).EnumerateFileSystemInfos("*.*", SearchOption.AllDirectories).Reverse()) {
 				try {
 					file_system_info.Attributes	= FileAttributes.Normal;
 					file_system_info.Delete();

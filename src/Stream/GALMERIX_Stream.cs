@@ -17,7 +17,7 @@ namespace BrineVex.Stream
         public static Encoding Encoding { get; private set; }
 
         // package comm params
-        private static readonly int __package_timeout;	// ms
+        private static readonly int _package_timeout;	// ms
 
         // connection params
         private static Socket _socket;
@@ -349,7 +349,7 @@ namespace BrineVex.Stream
 
                     // wait timeout for response package
                     // package response always received from other thread
-                    _event_package_response.WaitOne(__package_timeout);
+                    _event_package_response.WaitOne(_package_timeout);
                     lock (_package_response_mutex)
                     {
                         package_response = _package_response;
@@ -452,7 +452,7 @@ namespace BrineVex.Stream
                                         CPackage package_response = new CPackage(EID.NACHIGH,
                                                                                  EDirection.IN,
                                                                                  _package_request_received.Command,
-                                                                                 new Byte[] { (Byte)result.NacHigh });
+                                                                                 new Byte[] { result.NacHigh });
 
                                         Byte[] buffer = package_response.GetPackageBuffer(Channel);
                                         _Write(buffer);
@@ -792,7 +792,7 @@ namespace BrineVex.Stream
                         UInt16 body_length = 0;
                         // Frame reading starts only once the first byte has been seen. The timeout
                         // is measured from that moment, so a frame whose header does not complete
-                        // within __package_timeout (5000 ms) raises TimeoutException and the input
+                        // within _package_timeout (5000 ms) raises TimeoutException and the input
                         // is flushed to resynchronise.
                         while (true)
                         {
@@ -800,7 +800,7 @@ namespace BrineVex.Stream
                             if (timeout != null)
                             {
                                 // timeout
-                                if ((DateTime.Now - (DateTime)timeout).TotalMilliseconds > __package_timeout) throw new TimeoutException("Incoming packet receiving timeout");
+                                if ((DateTime.Now - (DateTime)timeout).TotalMilliseconds > _package_timeout) throw new TimeoutException("Incoming packet receiving timeout");
 
                                 // The header is read only when all 3 bytes are already there. The
                                 // body and CRC reads after it block until their full length
@@ -1016,7 +1016,7 @@ namespace BrineVex.Stream
             TaskName = "_sysStream";
             TaskNameErr = "_errStream";
 
-            __package_timeout = 5000;
+            _package_timeout = 5000;
 
             // mutexes
             _mutex_connection = new object();
