@@ -918,7 +918,7 @@ namespace BrineVex
         private GALMERIX_FileExplorer.CFileDirectory CreateNewFolder(GALMERIX_FileExplorer.CItem parent_item)
         {
             GALMERIX_FileExplorer.CConfirmation confirmation = FormClient_FileExplorer_Confirmations.GenerateConfirmation(this, false);
-            Boolean file_already_exists = false;
+            Boolean ask_to_overwrite = false;
             GALMERIX_FileExplorer.CFileDirectory ret_fd = null;
             String dir_name = "NEWDIR";
 
@@ -926,7 +926,7 @@ namespace BrineVex
             // by lowercase name and is fetched again for every candidate.
             Int32 numbering = 1;
             while (parent_item.GetDictChildFileDirectories(confirmation, CancellationToken.None).ContainsKey(dir_name.ToLower()) && numbering < 100) dir_name = String.Format("NEWDIR{0}", numbering++);
-            if (!parent_item.GetDictChildFileDirectories(confirmation, CancellationToken.None).ContainsKey(dir_name.ToLower())) ret_fd = parent_item.CreateDirectoryTerminal(confirmation, CancellationToken.None, null, dir_name, GALMERIX_FileExplorer.STimeDate.Now, GALMERIX_FileExplorer.EAttributes.AM_ARC, ref file_already_exists);
+            if (!parent_item.GetDictChildFileDirectories(confirmation, CancellationToken.None).ContainsKey(dir_name.ToLower())) ret_fd = parent_item.CreateDirectoryTerminal(confirmation, CancellationToken.None, null, dir_name, GALMERIX_FileExplorer.STimeDate.Now, GALMERIX_FileExplorer.EAttributes.AM_ARC, ref ask_to_overwrite);
 
             return ret_fd;
         }
@@ -989,7 +989,7 @@ namespace BrineVex
                 {
                     _do_move = value;
                     // The same flag is passed to Task_Download when the drop is served.
-                    SetDataInt(this, "Preferred DropEffect", _do_move ? (Int32)DragDropEffects.Move : (Int32)DragDropEffects.Copy);
+                    SetDataInt(this, ShellClipboardFormats.CFSTR_PREFERREDDROPEFFECT, _do_move ? (Int32)DragDropEffects.Move : (Int32)DragDropEffects.Copy);
                 }
             }
             private String _caption;
@@ -1004,8 +1004,8 @@ namespace BrineVex
                 _selected_items = selected_items;
                 _uniqcmd_files_list = _selected_items.Select(file_directory => file_directory.FullPath).ToArray();
 
-                SetData("GALMERIXCmd FileDrop", _uniqcmd_files_list);
-                SetDataInt(this, "Preferred DropEffect", (Int32)preferred_drop_effect);
+                SetData(ShellClipboardFormats.CFSTR_UNIQCMD_FILEDROP, _uniqcmd_files_list);
+                SetDataInt(this, ShellClipboardFormats.CFSTR_PREFERREDDROPEFFECT, (Int32)preferred_drop_effect);
             }
 
             /// <summary>
@@ -1088,7 +1088,7 @@ namespace BrineVex
                 _is_droped = true;
                 // Once dropped, the preferred effect becomes Move, so the target is asked to move
                 // the temporary copies.
-                SetDataInt(this, "Preferred DropEffect", (Int32)DragDropEffects.Move);
+                SetDataInt(this, ShellClipboardFormats.CFSTR_PREFERREDDROPEFFECT, (Int32)DragDropEffects.Move);
             }
 
             public static Boolean CanPasteInHere(String target_fullpath, String[] uniqcmd_filedrop)
@@ -1106,7 +1106,7 @@ namespace BrineVex
 
             public static String[] GetGalmerixCmdFilesList(IDataObject data_object)
             {
-                Object o = data_object.GetData("GALMERIXCmd FileDrop");
+                Object o = data_object.GetData(ShellClipboardFormats.CFSTR_UNIQCMD_FILEDROP);
                 // Null when the format is absent. A value of any type other than String[] also
                 // gives null.
                 if (o == null) return null;

@@ -89,15 +89,15 @@ namespace BrineVex
                 try
                 {
                     var confirmation = FormClient_FileExplorer_Confirmations.GenerateConfirmation(this);
-                    var _item = (CItem)tn_item.Tag;
+                    var item = (CItem)tn_item.Tag;
                     // Drops the cached children so the next read lists the folder again.
-                    _item.DiscardDictChildFileDirectories();
+                    item.DiscardDictChildFileDirectories();
                     if (tn_item.IsExpanded)
                     {
                         var dict_items = await TaskEx.Run(
                             () =>
                             {
-                                return _item.GetDictChildFileDirectories(confirmation, CancellationToken.None).ToDictionary(
+                                return item.GetDictChildFileDirectories(confirmation, CancellationToken.None).ToDictionary(
                                     pair_file_directory => pair_file_directory.Key,
                                     pair_file_directory => pair_file_directory.Value
                                 );
@@ -113,7 +113,7 @@ namespace BrineVex
                         var has_children = await Task<bool>.Factory.StartNew(
                             () =>
                             {
-                                return _item.HasChildDirectories;
+                                return item.HasChildDirectories;
                             }
                         );
                         if (has_children)
@@ -208,7 +208,7 @@ namespace BrineVex
             if (tn_item.Nodes.Count == 1 && tn_item.Nodes[0].Text == "!*!")
             {
                 var confirmation = FormClient_FileExplorer_Confirmations.GenerateConfirmation(this);
-                var _item = (CItem)tn_item.Tag;
+                var item = (CItem)tn_item.Tag;
                 // Clearing is queued to the tree's thread while the listing runs in the
                 // background. EndInvoke waits for the clear to finish before new nodes are added;
                 // Mono's EndInvoke on the tree's own thread does not run the queue, so the yield
@@ -217,7 +217,7 @@ namespace BrineVex
                 var dict_items = await TaskEx.Run(
                     () =>
                     {
-                        return _item.GetDictChildFileDirectories(confirmation, CancellationToken.None).ToDictionary(
+                        return item.GetDictChildFileDirectories(confirmation, CancellationToken.None).ToDictionary(
                             pair_file_directory => pair_file_directory.Key,
                             pair_file_directory => pair_file_directory.Value
                         );
@@ -241,11 +241,11 @@ namespace BrineVex
             var arr_to_check = tn_collection.Cast<TreeNode>().ToList();
             foreach (TreeNode tn_item in arr_to_check)
             {
-                var _item = (CItem)tn_item.Tag;
-                if (dict_items.ContainsKey(_item.Name.ToLower()))
+                var item = (CItem)tn_item.Tag;
+                if (dict_items.ContainsKey(item.Name.ToLower()))
                 {
                     // A renamed folder keeps its node under its new name.
-                    tn_item.Text = _item.Name;
+                    tn_item.Text = item.Name;
                     // Expanded nodes are refreshed recursively one level down. Each await finishes
                     // before the next node is handled.
                     if (tn_item.IsExpanded)
@@ -253,7 +253,7 @@ namespace BrineVex
                         var dict_child_items = await TaskEx.Run(
                             () =>
                             {
-                                return _item.GetDictChildFileDirectories(confirmation, CancellationToken.None).ToDictionary(
+                                return item.GetDictChildFileDirectories(confirmation, CancellationToken.None).ToDictionary(
                                     pair_file_directory => pair_file_directory.Key,
                                     pair_file_directory => pair_file_directory.Value
                                 );
@@ -267,7 +267,7 @@ namespace BrineVex
                         var has_child_directories = await Task<bool>.Factory.StartNew(
                             () =>
                             {
-                                return _item.HasChildDirectories;
+                                return item.HasChildDirectories;
                             }
                         );
                         if (has_child_directories)
@@ -277,19 +277,19 @@ namespace BrineVex
                     }
                     // Removing matched entries leaves only items that have no node yet for the
                     // loop below.
-                    dict_items.Remove(_item.Name.ToLower());
+                    dict_items.Remove(item.Name.ToLower());
                 }
                 else
                 {
                     tn_item.Remove();
                 }
             }
-            foreach (var _item in dict_items.Values.Where(file_directory => file_directory.IsDirectory))
+            foreach (var item in dict_items.Values.Where(file_directory => file_directory.IsDirectory))
             {
                 var has_children = await Task<bool>.Factory.StartNew(
                     () =>
                     {
-                        return _item.HasChildDirectories;
+                        return item.HasChildDirectories;
                     }
                 );
                 // Every directory gets a node; only one with subdirectories gets the placeholder.
@@ -297,9 +297,9 @@ namespace BrineVex
                 {
                     ImageIndex = 1,
                     SelectedImageIndex = 0,
-                    Text = _item.Name,
-                    Tag = _item,
-                    ToolTipText = _item.Name.ToLower(),
+                    Text = item.Name,
+                    Tag = item,
+                    ToolTipText = item.Name.ToLower(),
                 };
                 // New nodes start collapsed with the placeholder, so their children are listed
                 // only when they are expanded.
