@@ -73,9 +73,9 @@ namespace BrineVex
         CancellationTokenSource _cts=new CancellationTokenSource();
 
         /// <summary>
-        ///<para>UI.FormClient_FileExplorer_Progress._btn_cancel_Click.</para>
+        ///<para>UI.FormClient_FileExplorer_Progress._btn_abort_Click.</para>
         /// </summary>
-        private void _btn_cancel_Click(object sender,EventArgs e)
+        private void _btn_abort_Click(object sender,EventArgs e)
         {
             // Abort asks the user first. Answering No leaves the operation running.
             if(MessageBox.Show(
@@ -180,9 +180,9 @@ namespace BrineVex
         {
             List<GALMERIX_FileExplorer.CFileDirectory> _file_directories_all=new List<GALMERIX_FileExplorer.CFileDirectory>();
             Action<IEnumerable<GALMERIX_FileExplorer.CFileDirectory>> _act_directory=null;
-            _act_directory=delegate (IEnumerable<GALMERIX_FileExplorer.CFileDirectory> file_directories2)
+            _act_directory=delegate (IEnumerable<GALMERIX_FileExplorer.CFileDirectory> level_file_directories)
                 {
-                    foreach(GALMERIX_FileExplorer.CFileDirectory _file_directory in file_directories2)
+                    foreach(GALMERIX_FileExplorer.CFileDirectory _file_directory in level_file_directories)
                     {
                         cancellation_token.ThrowIfCancellationRequested();
 
@@ -212,9 +212,9 @@ namespace BrineVex
         {
             List<FileSystemInfo> _file_directories_all=new List<FileSystemInfo>();
             Action<IEnumerable<FileSystemInfo>> _act_directory=null;
-            _act_directory=delegate (IEnumerable<FileSystemInfo> file_directories2)
+            _act_directory=delegate (IEnumerable<FileSystemInfo> level_file_system_infos)
                 {
-                    foreach(FileSystemInfo _file_directory in file_directories2)
+                    foreach(FileSystemInfo _file_directory in level_file_system_infos)
                     {
                         cancellation_token.ThrowIfCancellationRequested();
 
@@ -290,7 +290,6 @@ namespace BrineVex
         {
             // The progress tuple is: overall caption, overall fraction, item caption, item
             // fraction, info text. NaN fractions and null captions are passed straight to SetInfo.
-            Action<Tuple<string,float,string,float,string>> _act_report_progress=null;
             {
                 FormClient_FileExplorer_Progress _form_client_file_explorer_progress=new FormClient_FileExplorer_Progress();
                 _form_client_file_explorer_progress.CenterToParent();
@@ -306,7 +305,7 @@ namespace BrineVex
                     // worker are posted back through the synchronization context captured here, so
                     // the controls are updated on the UI thread.
                     Microsoft.Progress<Tuple<string,float,string,float,string>> _progress=new Microsoft.Progress<Tuple<string,float,string,float,string>>(
-                        _act_report_progress=delegate (Tuple<string,float,string,float,string> tuple)
+                        delegate (Tuple<string,float,string,float,string> tuple)
                         {
                             _form_client_file_explorer_progress._fep_total.SetInfo(tuple.Item1,tuple.Item2);
                             _form_client_file_explorer_progress._fep_single.SetInfo(tuple.Item3,tuple.Item4);
@@ -316,12 +315,10 @@ namespace BrineVex
 
                     // The token is also passed to TaskEx.Run. If abort happens before the work
                     // starts, the task is cancelled and act_task never runs.
-                    Task _task=TaskEx.Run(
+                    await TaskEx.Run(
                         ()=>act_task(_form_client_file_explorer_progress,_form_client_file_explorer_progress._cts.Token,_progress),
                         _form_client_file_explorer_progress._cts.Token
                         );
-
-                    await _task;
                 }
                 finally
                 {
@@ -413,7 +410,7 @@ namespace BrineVex
 
                     // Each per-item report is combined with the running totals that are current
                     // when the report is handled.
-                    Microsoft.Progress<Tuple<string,ulong,ulong>> _progress_gcf=new Microsoft.Progress<Tuple<string,ulong,ulong>>(
+                    Microsoft.Progress<Tuple<string,ulong,ulong>> _progress_item=new Microsoft.Progress<Tuple<string,ulong,ulong>>(
                         delegate (Tuple<string,ulong,ulong> tuple)
                         {
                             _Task_ReportItemProgress(
@@ -429,22 +426,22 @@ namespace BrineVex
                         }
                         );
                     Action<GALMERIX_FileExplorer.CFileDirectory,string,bool> _act_download_file_directory=null;
-                    _act_download_file_directory=delegate (GALMERIX_FileExplorer.CFileDirectory file_directory,string folder_to2,bool ask_to_overwrite_folder)
+                    _act_download_file_directory=delegate (GALMERIX_FileExplorer.CFileDirectory file_directory,string target_folder,bool ask_to_overwrite_folder)
                         {
                             try
                             {
                                 // A bare drive such as "E:" gets a trailing backslash. Otherwise
                                 // Path.Combine would give "E:name", which is relative to that
                                 // drive's current directory rather than its root.
-                                if(folder_to2.EndsWith(":"))
+                                if(target_folder.EndsWith(":"))
                                 {
-                                    folder_to2+="\\";
+                                    target_folder+="\\";
                                 }
 
                                 // Names come from the device. This check throws IOException for a
                                 // name that would land outside the target folder; that is not a
                                 // confirmation exception, so it ends the whole download.
-                                string _fullname=_Task_CombineLocalChildPath(folder_to2,file_directory.Name);
+                                string _fullname=_Task_CombineLocalChildPath(target_folder,file_directory.Name);
 
                                 _total_string=string.Format(
                                     "{0} {2} {1} {3}...",
@@ -485,7 +482,7 @@ namespace BrineVex
                                         GALMERIX_FileExplorer.CFileDirectory.CreateDirectoryLocal(
                                             _confirmation,
                                             cancellation_token,
-                                            _progress_gcf,
+                                            _progress_item,
                                             _fullname,
                                             GALMERIX_FileExplorer.ConverAttribute(
                                                 file_directory.Attributes
@@ -541,7 +538,7 @@ namespace BrineVex
                                         file_directory.Download(
                                             _confirmation,
                                             cancellation_token,
-                                            _progress_gcf,
+                                            _progress_item,
                                             _fullname
                                             );
                                     }
@@ -662,7 +659,7 @@ namespace BrineVex
                     int _idx=0;
                     int _count=_all_file_system_infos.Count;
 
-                    Microsoft.Progress<Tuple<string,ulong,ulong>> _progress_gcf=new Microsoft.Progress<Tuple<string,ulong,ulong>>(
+                    Microsoft.Progress<Tuple<string,ulong,ulong>> _progress_item=new Microsoft.Progress<Tuple<string,ulong,ulong>>(
                         delegate (Tuple<string,ulong,ulong> tuple)
                         {
                             _Task_ReportItemProgress(
@@ -680,7 +677,7 @@ namespace BrineVex
                     Action<FileSystemInfo,GALMERIX_FileExplorer.CItem,bool> _act_upload_file=null;
                     // Upload walks the local tree depth-first. It creates each folder on the
                     // device before sending the folder's children into it.
-                    _act_upload_file=delegate (FileSystemInfo file_system_info,GALMERIX_FileExplorer.CItem item_to2,bool ask_to_overwrite_folder)
+                    _act_upload_file=delegate (FileSystemInfo file_system_info,GALMERIX_FileExplorer.CItem target_item,bool ask_to_overwrite_folder)
                         {
                             try
                             {
@@ -716,10 +713,10 @@ namespace BrineVex
 
                                     try
                                     {
-                                        GALMERIX_FileExplorer.CFileDirectory _item_to_new=item_to2.CreateDirectoryTerminal(
+                                        GALMERIX_FileExplorer.CFileDirectory _item_to_new=target_item.CreateDirectoryTerminal(
                                             _confirmation,
                                             cancellation_token,
-                                            _progress_gcf,
+                                            _progress_item,
                                             _directory_info.Name,
                                             new GALMERIX_FileExplorer.STimeDate(_directory_info.LastWriteTime),
                                             GALMERIX_FileExplorer.ConverAttribute(
@@ -771,17 +768,17 @@ namespace BrineVex
                                 {
                                     // Each file starts with a fresh ask flag. An answer given for
                                     // one file never carries over to the next.
-                                    bool _ask_to_overwrite_folder2=true;
+                                    bool _ask_to_overwrite_file=true;
 
                                     try
                                     {
-                                        item_to2.Upload(
+                                        target_item.Upload(
                                             _confirmation,
                                             cancellation_token,
-                                            _progress_gcf,
+                                            _progress_item,
                                             _file_info.FullName,
                                             _file_info.Name,
-                                            ref _ask_to_overwrite_folder2
+                                            ref _ask_to_overwrite_file
                                             );
                                     }
                                     finally
@@ -892,7 +889,7 @@ namespace BrineVex
                     int _idx=0;
                     int _count=_selected_file_binds.Count;
 
-                    Microsoft.Progress<Tuple<string,ulong,ulong>> _progress_gcf=new Microsoft.Progress<Tuple<string,ulong,ulong>>(
+                    Microsoft.Progress<Tuple<string,ulong,ulong>> _progress_item=new Microsoft.Progress<Tuple<string,ulong,ulong>>(
                         delegate (Tuple<string,ulong,ulong> tuple)
                         {
                             _Task_ReportItemProgress(
@@ -930,7 +927,7 @@ namespace BrineVex
 
                             // The flag starts as false for every file in this list, unlike the
                             // other upload path, which starts with true.
-                            bool _temp_do_ask_to_overwrite_folder=false;
+                            bool _ask_to_overwrite_file=false;
 
                             try
                             {
@@ -939,10 +936,10 @@ namespace BrineVex
                                 _selected_file_bind.Item1.ParentItem.Upload(
                                     _confirmation,
                                     cancellation_token,
-                                    _progress_gcf,
+                                    _progress_item,
                                     _selected_file_bind.Item2.FullName,
                                     _selected_file_bind.Item1.Name,
-                                    ref _temp_do_ask_to_overwrite_folder
+                                    ref _ask_to_overwrite_file
                                     );
                             }
                             finally
@@ -1054,7 +1051,7 @@ namespace BrineVex
                     int _idx=0;
                     int _count=_all_file_directories.Count;
 
-                    Microsoft.Progress<Tuple<string,ulong,ulong>> _progress_gcf=new Microsoft.Progress<Tuple<string,ulong,ulong>>(
+                    Microsoft.Progress<Tuple<string,ulong,ulong>> _progress_item=new Microsoft.Progress<Tuple<string,ulong,ulong>>(
                         delegate (Tuple<string,ulong,ulong> tuple)
                         {
                             _Task_ReportItemProgress(
@@ -1085,7 +1082,7 @@ namespace BrineVex
                             }
                         };
                     Action<GALMERIX_FileExplorer.CFileDirectory,GALMERIX_FileExplorer.CItem,bool> _act_download_file_directory=null;
-                    _act_download_file_directory=delegate (GALMERIX_FileExplorer.CFileDirectory file_directory,GALMERIX_FileExplorer.CItem item_to2,bool ask_to_overwrite_folder)
+                    _act_download_file_directory=delegate (GALMERIX_FileExplorer.CFileDirectory file_directory,GALMERIX_FileExplorer.CItem target_item,bool ask_to_overwrite_folder)
                         {
                             try
                             {
@@ -1094,8 +1091,8 @@ namespace BrineVex
                                 // move call is tried first. In every other case, and also when
                                 // that move reports it could not be done, the item goes through
                                 // the create-and-copy path.
-                                bool _file_directory_is_moved=!is_moving
-                                    || !(file_directory.Volume.VolumeInfo.Volume==item_to2.Volume.VolumeInfo.Volume);
+                                bool _need_per_file_move=!is_moving
+                                    || !(file_directory.Volume.VolumeInfo.Volume==target_item.Volume.VolumeInfo.Volume);
 
                                 _total_string=string.Format(
                                     "{0} {2} {1} {3}...",
@@ -1129,23 +1126,23 @@ namespace BrineVex
 
                                     try
                                     {
-                                        if(!_file_directory_is_moved)
+                                        if(!_need_per_file_move)
                                         {
                                             // The out argument reports whether the item-by-item
                                             // path is still needed after this call.
-                                            item_to2.MoveWithinSameVolume(
+                                            target_item.MoveWithinSameVolume(
                                                 _confirmation,
                                                 cancellation_token,
-                                                _progress_gcf,
+                                                _progress_item,
                                                 file_directory,
-                                                out _file_directory_is_moved,
+                                                out _need_per_file_move,
                                                 ref _ask_to_overwrite_folder
                                                 );
 
                                             // When the single move call moved the folder, the
                                             // children are counted as done, because they are not
                                             // visited one by one on that route.
-                                            if(!_file_directory_is_moved)
+                                            if(!_need_per_file_move)
                                             {
                                                 _act_skipdir(_dict_child_file_directories);
                                             }
@@ -1155,12 +1152,12 @@ namespace BrineVex
                                         // the single move call set the flag. The folder is
                                         // recreated at the target and its children are handled one
                                         // by one.
-                                        if(_file_directory_is_moved)
+                                        if(_need_per_file_move)
                                         {
-                                            GALMERIX_FileExplorer.CFileDirectory _item_to_new=item_to2.CreateDirectoryTerminal(
+                                            GALMERIX_FileExplorer.CFileDirectory _item_to_new=target_item.CreateDirectoryTerminal(
                                                 _confirmation,
                                                 cancellation_token,
-                                                _progress_gcf,
+                                                _progress_item,
                                                 file_directory.Name,
                                                 file_directory.FileInfo.TimeDate,
                                                 file_directory.FileInfo.Attributes,
@@ -1197,7 +1194,7 @@ namespace BrineVex
                                     // is not deleted here.
                                     if(is_moving)
                                     {
-                                        if(_file_directory_is_moved)
+                                        if(_need_per_file_move)
                                         {
                                             file_directory.Delete(
                                                 _confirmation,
@@ -1211,31 +1208,31 @@ namespace BrineVex
                                 {
                                     try
                                     {
-                                        bool _temp_do_ask_to_overwrite_folder=true;
+                                        bool _ask_to_overwrite_file=true;
 
                                         // A cross-volume copy or move gets is_moving, so the
                                         // target side decides whether to remove the source file. A
                                         // same-volume file goes through the single move call.
-                                        if(_file_directory_is_moved)
+                                        if(_need_per_file_move)
                                         {
-                                            item_to2.CopyMoveWithinDifferentVolume(
+                                            target_item.CopyMoveWithinDifferentVolume(
                                                 _confirmation,
                                                 cancellation_token,
-                                                _progress_gcf,
+                                                _progress_item,
                                                 is_moving,
                                                 file_directory,
                                                 file_directory.Name,
-                                                ref _temp_do_ask_to_overwrite_folder
+                                                ref _ask_to_overwrite_file
                                                 );
                                         }
                                         else
                                         {
-                                            item_to2.MoveWithinSameVolume(
+                                            target_item.MoveWithinSameVolume(
                                                 _confirmation,
                                                 cancellation_token,
-                                                _progress_gcf,
+                                                _progress_item,
                                                 file_directory,
-                                                out _file_directory_is_moved,
+                                                out _need_per_file_move,
                                                 ref _ask_to_overwrite_folder
                                                 );
                                         }
@@ -1329,7 +1326,7 @@ namespace BrineVex
                     int _idx=0;
                     int _count=_all_file_directories.Count;
 
-                    Microsoft.Progress<Tuple<string,ulong,ulong>> _progress_gcf=new Microsoft.Progress<Tuple<string,ulong,ulong>>(
+                    Microsoft.Progress<Tuple<string,ulong,ulong>> _progress_item=new Microsoft.Progress<Tuple<string,ulong,ulong>>(
                         delegate (Tuple<string,ulong,ulong> tuple)
                         {
                             // Delete has no byte sizes, so item counts take their place. The
@@ -1425,7 +1422,7 @@ namespace BrineVex
                                         file_directory.Delete(
                                             _confirmation,
                                             cancellation_token,
-                                            _progress_gcf
+                                            _progress_item
                                             );
                                     }
                                     else
@@ -1439,7 +1436,7 @@ namespace BrineVex
                                         file_directory.Delete(
                                             _confirmation,
                                             cancellation_token,
-                                            _progress_gcf
+                                            _progress_item
                                             );
                                     }
                                 }
@@ -1531,7 +1528,7 @@ namespace BrineVex
                     // into here.
                     int _count=_selected_file_directories.Count;
 
-                    Microsoft.Progress<Tuple<string,ulong,ulong>> _progress_gcf=new Microsoft.Progress<Tuple<string,ulong,ulong>>(
+                    Microsoft.Progress<Tuple<string,ulong,ulong>> _progress_item=new Microsoft.Progress<Tuple<string,ulong,ulong>>(
                         delegate (Tuple<string,ulong,ulong> tuple)
                         {
                             // As in delete, counts take the place of sizes, so the overall
@@ -1577,7 +1574,7 @@ namespace BrineVex
                                 _selected_file_directory.ChangeTimedateAttrs(
                                     _confirmation,
                                     cancellation_token,
-                                    _progress_gcf,
+                                    _progress_item,
                                     timedate_new,
                                     attributes_new
                                     );
@@ -1633,7 +1630,7 @@ namespace BrineVex
             this._btn_abort.Size=new Size(115,23);
             this._btn_abort.TabIndex=3;
             this._btn_abort.UseVisualStyleBackColor=true;
-            this._btn_abort.Click+=new EventHandler(this._btn_cancel_Click);
+            this._btn_abort.Click+=new EventHandler(this._btn_abort_Click);
 
             this._fep_total.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right;
             this._fep_total.Location=new Point(2,2);
